@@ -15,8 +15,5 @@ static class ApplicationConfiguration
         
         // Mejorar renderizado de texto
         Application.SetCompatibleTextRenderingDefault(false);
-        
-        // Habilitar DPI awareness para monitores de alta resolución
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
     }
 }

@@ -540,7 +540,7 @@ namespace POS_Sistema
             // Only four of the six grid cells are used, so the second row keeps two cells empty.
             CrearTarjetaRapida(tablePanel, "🔧 Ajuste Manual", "Ajustar existencias manualmente", 
                 Color.FromArgb(230, 126, 34), 0, 1, (s, e) => {
-                    using (var formAjuste = new POS_Sistema.Forms.FormAjusteInventarioNuevo())
+                    using (var formAjuste = new POS_Sistema.Forms.FormAjusteInventario())
                     {
                         formAjuste.ShowDialog(this);
                     }

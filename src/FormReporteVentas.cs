@@ -195,8 +195,8 @@ namespace POS_Sistema
         {
             var resumen = _ventaRepository.ObtenerResumenPorFechas(desde, hasta);
 
-            lblTotalVentas.Text = $"Ventas: {resumen.CantidadVentas} tickets | {resumen.TotalVentas:N2} €";
-            lblTotalRectificativos.Text = $"Rectificativos: {resumen.CantidadRectificativos} tickets | {resumen.TotalRectificativos:N2} €";
+            lblTotalVentas.Text = $"Ventas: {resumen.NumVentas} tickets | {resumen.TotalVentas:N2} €";
+            lblTotalRectificativos.Text = $"Rectificativos: {resumen.NumRectificativos} tickets | {resumen.TotalRectificativos:N2} €";
             
             // The net figure shown is the sales total alone; corrective totals only appear on
             // their own label.

@@ -42,7 +42,7 @@ namespace POS_Sistema.Forms
             Label lblTitulo = new Label { Text = "📦 Proveedores", Font = new Font("Segoe UI", 16, FontStyle.Bold), AutoSize = true, Location = new Point(15, 10), ForeColor = Color.FromArgb(45, 52, 70) };
             panelSuperior.Controls.Add(lblTitulo);
 
-            txtBuscar = new TextBox { Location = new Point(200, 22), Size = new Size(300, 30), Font = new Font("Segoe UI", 11), PlaceholderText = "🔍 Buscar por nombre o CIF..." };
+            txtBuscar = new TextBox { Location = new Point(200, 22), Size = new Size(300, 30), Font = new Font("Segoe UI", 11) };
             txtBuscar.TextChanged += TxtBuscar_TextChanged;
             panelSuperior.Controls.Add(txtBuscar);
 

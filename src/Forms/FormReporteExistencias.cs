@@ -66,8 +66,7 @@ namespace POS_Sistema.Forms
             {
                 Location = new Point(15, 55),
                 Size = new Size(250, 30),
-                Font = new Font("Segoe UI", 11),
-                PlaceholderText = "🔍 Buscar artículo..."
+                Font = new Font("Segoe UI", 11)
             };
             txtBuscar.TextChanged += (s, e) => FiltrarExistencias();
             pnlFiltros.Controls.Add(txtBuscar);
