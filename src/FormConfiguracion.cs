@@ -40,7 +40,7 @@ namespace POS_Sistema
         {
             this.Text = TituloHelper.ObtenerTitulo("Configuración");
             this.Size = new Size(760, 600);
-            this.StartPosition = FormStartPosition.CenterParent;
+            this.StartPosition = FormStartPosition.CenterScreen;
             this.FormBorderStyle = FormBorderStyle.FixedDialog;
             this.MaximizeBox = false;
             this.MinimizeBox = false;

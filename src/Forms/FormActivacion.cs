@@ -20,7 +20,7 @@ namespace POS_Sistema.Forms
         {
             this.Text = TituloHelper.ObtenerTitulo("Activación del Programa");
             this.Size = new Size(560, 440);
-            this.StartPosition = FormStartPosition.CenterParent;
+            this.StartPosition = FormStartPosition.CenterScreen;
             this.FormBorderStyle = FormBorderStyle.FixedDialog;
             this.MaximizeBox = false;
             this.MinimizeBox = false;
@@ -70,6 +70,7 @@ namespace POS_Sistema.Forms
 
             this.AcceptButton = btnActivar;
             this.CancelButton = btnCerrar;
+            this.ActiveControl = activado ? btnCerrar : txtClave;
         }
 
         private void BtnActivar_Click(object? sender, EventArgs e)
