@@ -35,6 +35,7 @@ namespace POS_Sistema.Forms
         {
             this.Text = Helpers.TituloHelper.ObtenerTitulo("Envío AEAT - VERI*FACTU");
             this.StartPosition = FormStartPosition.CenterScreen;
+            this.Size = new Size(1200, 700);
             this.WindowState = FormWindowState.Maximized;
             this.BackColor = Color.White;
 
@@ -61,10 +62,10 @@ namespace POS_Sistema.Forms
             pnlFiltros.Controls.Add(lblTotal);
 
             var pnlBotones = new Panel { Dock = DockStyle.Bottom, Height = 60, BackColor = Color.FromArgb(240, 240, 245), Padding = new Padding(15) };
-            btnEnviarPendientes = CrearBoton("📤 Enviar pendientes", 15, 170, Color.FromArgb(46, 125, 50), BtnEnviarPendientes_Click);
-            btnReenviar = CrearBoton("🔁 Reenviar", 195, 120, Color.FromArgb(52, 152, 219), BtnReenviar_Click);
-            btnVerDetalle = CrearBoton("🔍 Ver detalle", 325, 130, Color.FromArgb(155, 89, 182), BtnVerDetalle_Click);
-            btnVerificarCadena = CrearBoton("🔗 Verificar cadena", 465, 160, Color.FromArgb(230, 126, 34), BtnVerificarCadena_Click);
+            btnEnviarPendientes = CrearBoton("📤 Enviar pendientes", 15, 210, Color.FromArgb(46, 125, 50), BtnEnviarPendientes_Click);
+            btnReenviar = CrearBoton("🔁 Reenviar", 235, 130, Color.FromArgb(52, 152, 219), BtnReenviar_Click);
+            btnVerDetalle = CrearBoton("🔍 Ver detalle", 375, 150, Color.FromArgb(155, 89, 182), BtnVerDetalle_Click);
+            btnVerificarCadena = CrearBoton("🔗 Verificar cadena", 535, 190, Color.FromArgb(230, 126, 34), BtnVerificarCadena_Click);
             btnCerrar = CrearBoton("Cerrar", 1050, 100, Color.FromArgb(149, 165, 166), (s, e) => Close());
             btnCerrar.Font = new Font("Segoe UI", 10);
             pnlBotones.Controls.AddRange(new Control[] { btnEnviarPendientes, btnReenviar, btnVerDetalle, btnVerificarCadena, btnCerrar });
@@ -90,9 +91,20 @@ namespace POS_Sistema.Forms
                     Font = new Font("Segoe UI", 10, FontStyle.Bold),
                     Alignment = DataGridViewContentAlignment.MiddleLeft
                 },
-                DefaultCellStyle = new DataGridViewCellStyle { Font = new Font("Segoe UI", 10) },
+                DefaultCellStyle = new DataGridViewCellStyle { Font = new Font("Segoe UI", 10), ForeColor = Color.Black, BackColor = Color.White, SelectionBackColor = Color.FromArgb(52, 152, 219), SelectionForeColor = Color.White },
                 AlternatingRowsDefaultCellStyle = new DataGridViewCellStyle { BackColor = Color.FromArgb(248, 249, 250) }
             };
+            dgvRegistros.Columns.Add("Id", "Id");
+            dgvRegistros.Columns["Id"].Visible = false;
+            dgvRegistros.Columns.Add("Numero", "Número");
+            dgvRegistros.Columns.Add("Fecha", "Fecha");
+            dgvRegistros.Columns.Add("Importe", "Importe");
+            dgvRegistros.Columns["Importe"].DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
+            dgvRegistros.Columns.Add("Estado", "Estado");
+            dgvRegistros.Columns.Add("CSV", "CSV");
+            dgvRegistros.Columns["CSV"].Width = 180;
+            dgvRegistros.Columns.Add("Error", "Error");
+            dgvRegistros.Columns["Error"].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
             dgvRegistros.CellFormatting += DgvRegistros_CellFormatting;
             dgvRegistros.CellDoubleClick += (s, e) => { if (e.RowIndex >= 0) BtnVerDetalle_Click(s, e); };
 
@@ -115,32 +127,10 @@ namespace POS_Sistema.Forms
                 : cboFiltro.SelectedIndex == 2 ? _repository.ObtenerPorFechas(dtpDesde.Value, dtpHasta.Value)
                 : _repository.ObtenerPendientesRemision();
 
-            dgvRegistros.DataSource = null;
-            dgvRegistros.Columns.Clear();
-            dgvRegistros.DataSource = _registros.Select(r => new
-            {
-                r.Id,
-                Numero = $"{r.SerieFactura}-{r.NumeroFactura}",
-                Fecha = r.FechaExpedicion.ToString("dd/MM/yyyy"),
-                Importe = r.ImporteTotal.ToString("N2") + " €",
-                Estado = ObtenerEstado(r),
-                CSV = r.CodigoCSV ?? "",
-                Error = r.MensajeError ?? ""
-            }).ToList();
-
-            foreach (DataGridViewColumn col in dgvRegistros.Columns)
-            {
-                switch (col.Name)
-                {
-                    case "Id": col.Visible = false; break;
-                    case "Numero": col.HeaderText = "Número"; col.Width = 130; break;
-                    case "Fecha": col.Width = 110; break;
-                    case "Importe": col.Width = 110; col.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight; break;
-                    case "Estado": col.Width = 120; break;
-                    case "CSV": col.Width = 180; break;
-                    case "Error": col.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill; break;
-                }
-            }
+            dgvRegistros.Rows.Clear();
+            foreach (var r in _registros)
+                dgvRegistros.Rows.Add(r.Id, $"{r.SerieFactura}-{r.NumeroFactura}", r.FechaExpedicion.ToString("dd/MM/yyyy"),
+                    r.ImporteTotal.ToString("N2") + " €", ObtenerEstado(r), r.CodigoCSV ?? "", r.MensajeError ?? "");
             lblTotal.Text = $"Registros: {_registros.Count}   Pendientes: {_registros.Count(r => !r.RemitidoAEAT)}";
         }
 
@@ -152,7 +142,7 @@ namespace POS_Sistema.Forms
 
         private void DgvRegistros_CellFormatting(object? sender, DataGridViewCellFormattingEventArgs e)
         {
-            if (e.RowIndex < 0 || !dgvRegistros.Columns.Contains("Estado")) return;
+            if (e.RowIndex < 0) return;
             var estado = dgvRegistros.Rows[e.RowIndex].Cells["Estado"].Value?.ToString();
             if (estado?.Contains("Error") == true)
                 dgvRegistros.Rows[e.RowIndex].DefaultCellStyle.BackColor = Color.FromArgb(255, 230, 230);

@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using Microsoft.Data.Sqlite;
 using POS_Sistema.Data;
+using POS_Sistema.Forms;
 using POS_Sistema.Models;
 using POS_Sistema.Services;
 
@@ -66,6 +67,18 @@ public class AEATEnvioServiceTests : BaseDatosTemporal
         return registro;
     }
 
+    private static void AlterarImporte(int id)
+    {
+        using var conn = new SqliteConnection(DatabaseConfig.ConnectionString);
+        conn.Open();
+        using var cmd = new SqliteCommand("UPDATE RegistrosFacturacion SET ImporteTotal = 99 WHERE Id = @Id", conn);
+        cmd.Parameters.AddWithValue("@Id", id);
+        cmd.ExecuteNonQuery();
+    }
+
+    private static IEnumerable<Control> Controles(Control padre) =>
+        padre.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controles(c)));
+
     private static RegistroFacturacion Leer(int id) => new RegistroFacturacionRepository().ObtenerPorId(id)!;
 
     [Fact]
@@ -91,16 +104,45 @@ public class AEATEnvioServiceTests : BaseDatosTemporal
     }
 
     [Fact]
+    public void FormEnvioAEAT_EnviarPendientes_EnviaEnOrdenYDejaPendienteElRechazado()
+    {
+        var aceptado = RegistrarVenta();
+        var rechazado = RegistrarVenta();
+        AlterarImporte(rechazado.Id);
+        using var form = new FormEnvioAEAT();
+        form.Show();
+        var grid = Controles(form).OfType<DataGridView>().Single();
+        Assert.Equal(2, grid.Rows.Count);
+
+        var titulos = new List<string>();
+        using var cerrarAvisos = new System.Windows.Forms.Timer { Interval = 100 };
+        // En Mono, MessageBox es un formulario más: se cierra desde aquí para que el test no se bloquee.
+        cerrarAvisos.Tick += (s, e) =>
+        {
+            foreach (var aviso in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
+            {
+                titulos.Add(aviso.Text);
+                aviso.Close();
+            }
+        };
+        cerrarAvisos.Start();
+        Controles(form).OfType<Button>().Single(b => b.Text.Contains("Enviar pendientes")).PerformClick();
+        for (var limite = DateTime.Now.AddSeconds(30); titulos.Count == 0 && DateTime.Now < limite; Thread.Sleep(20))
+            Application.DoEvents();
+
+        Assert.Equal(new[] { "Envío AEAT" }, titulos);
+        Assert.True(Leer(aceptado.Id).RemitidoAEAT);
+        var fila = Assert.Single(grid.Rows.Cast<DataGridViewRow>());
+        Assert.Equal(rechazado.Id, fila.Cells["Id"].Value);
+        Assert.Contains("Error", (string)fila.Cells["Estado"].Value);
+        Assert.Equal(Leer(rechazado.Id).MensajeError, fila.Cells["Error"].Value);
+    }
+
+    [Fact]
     public async Task EnviarRegistroAsync_ImporteAlteradoTrasLaHuella_RechazadoYPendienteConXmls()
     {
         var registro = RegistrarVenta();
-        using (var conn = new SqliteConnection(DatabaseConfig.ConnectionString))
-        {
-            conn.Open();
-            using var cmd = new SqliteCommand("UPDATE RegistrosFacturacion SET ImporteTotal = 99 WHERE Id = @Id", conn);
-            cmd.Parameters.AddWithValue("@Id", registro.Id);
-            cmd.ExecuteNonQuery();
-        }
+        AlterarImporte(registro.Id);
 
         var resultado = await new AEATEnvioService().EnviarRegistroAsync(Leer(registro.Id));
 
