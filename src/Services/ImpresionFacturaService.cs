@@ -67,6 +67,7 @@ namespace POS_Sistema.Services
             printDoc.DefaultPageSettings.PaperSize = new PaperSize("A4", 827, 1169);
             printDoc.DefaultPageSettings.Margins = new Margins(50, 50, 50, 50);
             
+            ImpresionMono.AjustarUnidades(printDoc);
             printDoc.PrintPage += PrintDocument_PrintPage;
 
             // Usar Task para no bloquear el hilo principal mientras el driver GDI+ de la impresora prepara el papel

@@ -52,7 +52,10 @@ namespace POS_Sistema.Services
 
             // Width 280 is 2.8 in. The zero height is passed straight to the driver, leaving page
             // length to it, as ticket printers feed continuous roll paper.
-            printDoc.DefaultPageSettings.PaperSize = new PaperSize("Ticket", 280, 0); 
+            // Under Mono printing goes through CUPS, which takes the size literally: a zero height
+            // gives an empty page, so there the roll is cut at 11 in.
+            printDoc.DefaultPageSettings.PaperSize = new PaperSize("Ticket", 280, ImpresionMono.Activo ? 1100 : 0);
+            ImpresionMono.AjustarUnidades(printDoc);
             printDoc.PrintPage += PrintDocument_PrintPage;
 
             // Ejecutar la impresión en segundo plano (Task) para evitar que la interfaz se congele 
