@@ -1,0 +1,288 @@
+using System.ComponentModel;
+using POS_Sistema.Data;
+using POS_Sistema.Forms;
+using POS_Sistema.Helpers;
+using POS_Sistema.Models;
+using POS_Sistema.Services;
+
+namespace POS_Sistema;
+
+/// <summary>
+/// Crea un ticket rectificativo (serie R) a partir de un ticket aún no rectificado. Las líneas son
+/// las unidades que se devuelven, en positivo: al guardar, el stock vuelve y el original queda
+/// marcado como rectificado.
+/// </summary>
+public class FormRectificarTicket : Form
+{
+    private TextBox txtNumero;
+    private Button btnBuscar;
+    private DataGridView dgvTickets;
+    private Label lblOriginal;
+    private DataGridView dgvLineas;
+    private Label lblTotal;
+    private Button btnQuitarLinea;
+    private Button btnConfirmar;
+    private Button btnCerrar;
+
+    private readonly VentaRepository _ventaRepository = new VentaRepository();
+    private List<Venta> _tickets = new List<Venta>();
+    private Venta? _rectificativo;
+    // Unidades vendidas de cada línea del original: tope de lo que se puede devolver.
+    private readonly Dictionary<LineaVenta, decimal> _cantidadVendida = new Dictionary<LineaVenta, decimal>();
+    private RegistroFacturacion? _registroVeriFactu;
+
+    public FormRectificarTicket()
+    {
+        InitializeComponent();
+        Load += (s, e) => BuscarTickets();
+    }
+
+    private void InitializeComponent()
+    {
+        Text = TituloHelper.ObtenerTitulo("Rectificar Ticket");
+        Size = new Size(950, 700);
+        StartPosition = FormStartPosition.CenterParent;
+        BackColor = Color.White;
+        Font = new Font("Segoe UI", 10);
+
+        var panelSuperior = new Panel { Dock = DockStyle.Top, Height = 70, BackColor = Color.FromArgb(240, 240, 245), Padding = new Padding(15) };
+        panelSuperior.Controls.Add(new Label { Text = "↩️ Rectificar Ticket", Font = new Font("Segoe UI", 16, FontStyle.Bold), AutoSize = true, Location = new Point(15, 15), ForeColor = Color.FromArgb(45, 52, 70) });
+        panelSuperior.Controls.Add(new Label { Text = "Nº de ticket:", Location = new Point(290, 25), AutoSize = true });
+        txtNumero = new TextBox { Location = new Point(385, 21), Size = new Size(200, 30), Font = new Font("Segoe UI", 11) };
+        txtNumero.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) { BuscarTickets(); e.SuppressKeyPress = true; } };
+        panelSuperior.Controls.Add(txtNumero);
+        btnBuscar = CrearBoton("🔍 Buscar", new Point(595, 18), 110, Color.FromArgb(52, 152, 219));
+        btnBuscar.Click += (s, e) => BuscarTickets();
+        panelSuperior.Controls.Add(btnBuscar);
+
+        dgvTickets = CrearGrid();
+        dgvTickets.Dock = DockStyle.Top;
+        dgvTickets.Height = 190;
+        dgvTickets.Columns.Add(new DataGridViewTextBoxColumn { Name = "Numero", HeaderText = "Nº Ticket", Width = 130 });
+        dgvTickets.Columns.Add(new DataGridViewTextBoxColumn { Name = "Fecha", HeaderText = "Fecha", Width = 150 });
+        dgvTickets.Columns.Add(new DataGridViewTextBoxColumn { Name = "Cliente", HeaderText = "Cliente", AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill });
+        dgvTickets.Columns.Add(new DataGridViewTextBoxColumn { Name = "FormaPago", HeaderText = "Forma de pago", Width = 120 });
+        dgvTickets.Columns.Add(new DataGridViewTextBoxColumn { Name = "Total", HeaderText = "Total", Width = 100, DefaultCellStyle = { Alignment = DataGridViewContentAlignment.MiddleRight } });
+        dgvTickets.SelectionChanged += (s, e) => SeleccionarTicket();
+
+        lblOriginal = new Label
+        {
+            Dock = DockStyle.Top,
+            Height = 40,
+            Text = "Seleccione el ticket a rectificar.",
+            Font = new Font("Segoe UI", 11, FontStyle.Bold),
+            ForeColor = Color.FromArgb(192, 57, 43),
+            TextAlign = ContentAlignment.MiddleLeft,
+            Padding = new Padding(10, 0, 0, 0)
+        };
+
+        dgvLineas = CrearGrid();
+        dgvLineas.Dock = DockStyle.Fill;
+        dgvLineas.ReadOnly = false;
+        dgvLineas.AutoGenerateColumns = false;
+        dgvLineas.EditMode = DataGridViewEditMode.EditOnEnter;
+        dgvLineas.Columns.Add(new DataGridViewTextBoxColumn { Name = "Codigo", HeaderText = "Código", DataPropertyName = "CodigoArticulo", Width = 100, ReadOnly = true });
+        dgvLineas.Columns.Add(new DataGridViewTextBoxColumn { Name = "Descripcion", HeaderText = "Descripción", DataPropertyName = "DescripcionArticulo", AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill, ReadOnly = true });
+        dgvLineas.Columns.Add(new DataGridViewTextBoxColumn { Name = "Cantidad", HeaderText = "Cant. a devolver", DataPropertyName = "Cantidad", Width = 130, DefaultCellStyle = { Alignment = DataGridViewContentAlignment.MiddleCenter, BackColor = Color.FromArgb(255, 255, 220) } });
+        dgvLineas.Columns.Add(new DataGridViewTextBoxColumn { Name = "Precio", HeaderText = "PVP", DataPropertyName = "PrecioConIva", Width = 90, ReadOnly = true, DefaultCellStyle = { Format = "N2", Alignment = DataGridViewContentAlignment.MiddleRight } });
+        dgvLineas.Columns.Add(new DataGridViewTextBoxColumn { Name = "Importe", HeaderText = "Importe", DataPropertyName = "ImporteTotal", Width = 100, ReadOnly = true, DefaultCellStyle = { Format = "N2", Alignment = DataGridViewContentAlignment.MiddleRight } });
+        // Un valor no numérico en la cantidad se descarta en lugar de mostrar el diálogo de error.
+        dgvLineas.DataError += (s, e) => e.ThrowException = false;
+        dgvLineas.CellEndEdit += (s, e) => { dgvLineas.Refresh(); ActualizarTotal(); };
+
+        var panelBotones = new Panel { Dock = DockStyle.Bottom, Height = 60, BackColor = Color.FromArgb(240, 240, 245), Padding = new Padding(15) };
+        btnQuitarLinea = CrearBoton("🗑️ Quitar línea", new Point(15, 12), 140, Color.FromArgb(231, 76, 60));
+        btnQuitarLinea.Click += BtnQuitarLinea_Click;
+        panelBotones.Controls.Add(btnQuitarLinea);
+        lblTotal = new Label { Text = "Total a devolver: 0,00 €", Location = new Point(175, 18), AutoSize = true, Font = new Font("Segoe UI", 12, FontStyle.Bold), ForeColor = Color.FromArgb(45, 52, 70) };
+        panelBotones.Controls.Add(lblTotal);
+        btnConfirmar = CrearBoton("✅ Confirmar rectificación", new Point(560, 12), 230, Color.FromArgb(46, 204, 113));
+        btnConfirmar.Font = new Font("Segoe UI", 10, FontStyle.Bold);
+        btnConfirmar.Click += BtnConfirmar_Click;
+        panelBotones.Controls.Add(btnConfirmar);
+        btnCerrar = CrearBoton("Cerrar", new Point(800, 12), 100, Color.FromArgb(149, 165, 166));
+        btnCerrar.Click += (s, e) => Close();
+        panelBotones.Controls.Add(btnCerrar);
+
+        // Orden inverso de acoplamiento: el que llena se añade primero.
+        Controls.Add(dgvLineas);
+        Controls.Add(lblOriginal);
+        Controls.Add(dgvTickets);
+        Controls.Add(panelSuperior);
+        Controls.Add(panelBotones);
+    }
+
+    private static Button CrearBoton(string texto, Point posicion, int ancho, Color color)
+    {
+        var btn = new Button { Text = texto, Location = posicion, Size = new Size(ancho, 36), BackColor = color, ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 10), Cursor = Cursors.Hand };
+        btn.FlatAppearance.BorderSize = 0;
+        return btn;
+    }
+
+    private static DataGridView CrearGrid()
+    {
+        return new DataGridView
+        {
+            AllowUserToAddRows = false,
+            AllowUserToDeleteRows = false,
+            ReadOnly = true,
+            SelectionMode = DataGridViewSelectionMode.FullRowSelect,
+            MultiSelect = false,
+            BackgroundColor = Color.White,
+            BorderStyle = BorderStyle.None,
+            RowHeadersVisible = false,
+            EnableHeadersVisualStyles = false,
+            ColumnHeadersHeight = 36,
+            ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing,
+            RowTemplate = { Height = 30 },
+            ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle
+            {
+                BackColor = Color.FromArgb(52, 73, 94),
+                ForeColor = Color.White,
+                Font = new Font("Segoe UI", 10, FontStyle.Bold)
+            },
+            AlternatingRowsDefaultCellStyle = new DataGridViewCellStyle { BackColor = Color.FromArgb(248, 249, 250) }
+        };
+    }
+
+    private void BuscarTickets()
+    {
+        try
+        {
+            _tickets = _ventaRepository.BuscarPorNumeroTicket(txtNumero.Text.Trim(), soloNoRectificados: true);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show($"Error al buscar tickets: {ex.Message}", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            return;
+        }
+
+        dgvTickets.Rows.Clear();
+        foreach (var t in _tickets)
+            dgvTickets.Rows.Add(t.NumeroTicket, t.Fecha.ToString("dd/MM/yyyy HH:mm"), t.ClienteNombre, t.FormaPago, t.Total.ToString("N2"));
+        if (_tickets.Count == 0)
+            MostrarRectificativo(null, null);
+    }
+
+    private void SeleccionarTicket()
+    {
+        int fila = dgvTickets.CurrentRow?.Index ?? -1;
+        if (fila < 0 || fila >= _tickets.Count) return;
+        // La búsqueda no trae las líneas, así que el ticket se lee entero.
+        var original = _ventaRepository.ObtenerPorId(_tickets[fila].Id);
+        MostrarRectificativo(original, original?.CrearCopiaParaRectificacion());
+    }
+
+    private void MostrarRectificativo(Venta? original, Venta? rectificativo)
+    {
+        _rectificativo = rectificativo;
+        _cantidadVendida.Clear();
+        if (original == null || rectificativo == null)
+        {
+            lblOriginal.Text = "Seleccione el ticket a rectificar.";
+            dgvLineas.DataSource = null;
+            ActualizarTotal();
+            return;
+        }
+
+        // La copia conserva el orden de las líneas del original.
+        for (int i = 0; i < rectificativo.Lineas.Count; i++)
+            _cantidadVendida[rectificativo.Lineas[i]] = original.Lineas[i].Cantidad;
+
+        lblOriginal.Text = $"Rectifica al ticket {original.NumeroTicket} del {original.Fecha:dd/MM/yyyy} · {original.ClienteNombre} · {original.Total:N2} €";
+        dgvLineas.DataSource = new BindingList<LineaVenta>(rectificativo.Lineas);
+        ActualizarTotal();
+    }
+
+    private void ActualizarTotal()
+    {
+        lblTotal.Text = $"Total a devolver: {_rectificativo?.Total ?? 0:N2} €";
+    }
+
+    private void BtnQuitarLinea_Click(object? sender, EventArgs e)
+    {
+        int fila = dgvLineas.CurrentRow?.Index ?? -1;
+        if (_rectificativo == null || fila < 0 || fila >= _rectificativo.Lineas.Count)
+        {
+            MessageBox.Show("Seleccione una línea para quitar.", "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            return;
+        }
+        _rectificativo.Lineas.RemoveAt(fila);
+        dgvLineas.DataSource = new BindingList<LineaVenta>(_rectificativo.Lineas);
+        ActualizarTotal();
+    }
+
+    private void BtnConfirmar_Click(object? sender, EventArgs e)
+    {
+        if (_rectificativo == null)
+        {
+            MessageBox.Show("Seleccione el ticket a rectificar.", "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            return;
+        }
+        if (_rectificativo.Lineas.Count == 0)
+        {
+            MessageBox.Show("El ticket rectificativo no tiene líneas.", "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            return;
+        }
+        var lineaInvalida = _rectificativo.Lineas.FirstOrDefault(l => l.Cantidad <= 0 || l.Cantidad > _cantidadVendida[l]);
+        if (lineaInvalida != null)
+        {
+            MessageBox.Show($"La cantidad a devolver de '{lineaInvalida.DescripcionArticulo}' debe ser mayor que 0 y no superar {_cantidadVendida[lineaInvalida]:N2}.",
+                "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            return;
+        }
+
+        if (!GuardarRectificativo())
+        {
+            MessageBox.Show("Error al guardar el ticket rectificativo.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            return;
+        }
+
+        try
+        {
+            var impresionTicket = new ImpresionTicketService();
+            if (_registroVeriFactu != null)
+                impresionTicket.ImprimirTicketConVeriFactu(_rectificativo, 0, _registroVeriFactu);
+            else
+                impresionTicket.ImprimirTicket(_rectificativo, 0);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show("Error al imprimir ticket: " + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        }
+
+        FormNotificacion.MostrarExito($"Rectificativo: {_rectificativo.NumeroTicket}\nDevuelto: {_rectificativo.Total:N2} €", 2500);
+        DialogResult = DialogResult.OK;
+        Close();
+    }
+
+    /// <summary>
+    /// Guarda el ticket rectificativo (numerado R.., marca el original y devuelve el stock) y, con
+    /// VERI*FACTU activo, genera y guarda su registro (R5) antes de imprimir, como en una venta.
+    /// Devuelve false si no se pudo guardar.
+    /// </summary>
+    public bool GuardarRectificativo()
+    {
+        if (_rectificativo == null) return false;
+        if (_ventaRepository.Guardar(_rectificativo, new EmpresaRepository().ObtenerNumeroTerminal()) == -1)
+            return false;
+
+        _registroVeriFactu = null;
+        var registroRepo = new RegistroFacturacionRepository();
+        if (registroRepo.ObtenerConfiguracion()?.Activo == true)
+        {
+            try
+            {
+                var registro = new VeriFactuService().GenerarRegistroAlta(_rectificativo);
+                registroRepo.Insertar(registro);
+                _registroVeriFactu = registro;
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"Error al generar registro VERI*FACTU: {ex.Message}\n\nSe imprimirá ticket sin QR.",
+                    "Aviso VERI*FACTU", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
+        }
+        return true;
+    }
+}
