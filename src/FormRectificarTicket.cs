@@ -88,7 +88,7 @@ public class FormRectificarTicket : Form
         dgvLineas.Columns.Add(new DataGridViewTextBoxColumn { Name = "Importe", HeaderText = "Importe", DataPropertyName = "ImporteTotal", Width = 100, ReadOnly = true, DefaultCellStyle = { Format = "N2", Alignment = DataGridViewContentAlignment.MiddleRight } });
         // Un valor no numérico en la cantidad se descarta en lugar de mostrar el diálogo de error.
         dgvLineas.DataError += (s, e) => e.ThrowException = false;
-        dgvLineas.CellEndEdit += (s, e) => { dgvLineas.Refresh(); ActualizarTotal(); };
+        dgvLineas.CellValueChanged += DgvLineas_CellValueChanged;
 
         var panelBotones = new Panel { Dock = DockStyle.Bottom, Height = 60, BackColor = Color.FromArgb(240, 240, 245), Padding = new Padding(15) };
         btnQuitarLinea = CrearBoton("🗑️ Quitar línea", new Point(15, 12), 140, Color.FromArgb(231, 76, 60));
@@ -191,6 +191,19 @@ public class FormRectificarTicket : Form
 
         lblOriginal.Text = $"Rectifica al ticket {original.NumeroTicket} del {original.Fecha:dd/MM/yyyy} · {original.ClienteNombre} · {original.Total:N2} €";
         dgvLineas.DataSource = new BindingList<LineaVenta>(rectificativo.Lineas);
+        ActualizarTotal();
+    }
+
+    /// <summary>
+    /// La cantidad editada se pasa a la línea a mano: el grid no siempre la escribe en el objeto.
+    /// </summary>
+    private void DgvLineas_CellValueChanged(object? sender, DataGridViewCellEventArgs e)
+    {
+        if (_rectificativo == null || e.RowIndex < 0 || e.RowIndex >= _rectificativo.Lineas.Count) return;
+        if (dgvLineas.Columns[e.ColumnIndex].Name != "Cantidad") return;
+        if (decimal.TryParse(dgvLineas.Rows[e.RowIndex].Cells[e.ColumnIndex].Value?.ToString(), out var cantidad))
+            _rectificativo.Lineas[e.RowIndex].Cantidad = cantidad;
+        dgvLineas.InvalidateRow(e.RowIndex);
         ActualizarTotal();
     }
 
