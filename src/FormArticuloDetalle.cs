@@ -39,10 +39,10 @@ namespace POS_Sistema
             // Los textos salen del propio modelo, en el orden de su código (0 a 3).
             for (int tipo = 0; tipo <= 3; tipo++)
                 cboTipoIva.Items.Add(new Articulo { TipoIva = tipo }.TipoIvaDescripcion);
-            nudPrecio = EstiloHelper.Campo(this, "Precio (sin IVA):", new NumericUpDown { Name = "nudPrecio", DecimalPlaces = 4, Maximum = 9999999, TextAlign = HorizontalAlignment.Right }, ref y, 150);
+            nudPrecio = EstiloHelper.Campo(this, "Precio (sin IVA):", new NumericUpDown { Name = "nudPrecio", DecimalPlaces = 4, Maximum = 9999999 }, ref y, 150);
             lblPrecioConIva = EstiloHelper.Campo(this, "Precio con IVA:", new Label { Name = "lblPrecioConIva", Font = new Font("Segoe UI", 11, FontStyle.Bold), ForeColor = Color.FromArgb(39, 174, 96) }, ref y, 150);
-            nudExistencias = EstiloHelper.Campo(this, "Existencias:", new NumericUpDown { Name = "nudExistencias", DecimalPlaces = 2, Minimum = -9999999, Maximum = 9999999, TextAlign = HorizontalAlignment.Right }, ref y, 150);
-            nudStockMinimo = EstiloHelper.Campo(this, "Stock mínimo:", new NumericUpDown { Name = "nudStockMinimo", DecimalPlaces = 2, Maximum = 9999999, TextAlign = HorizontalAlignment.Right }, ref y, 150);
+            nudExistencias = EstiloHelper.Campo(this, "Existencias:", new NumericUpDown { Name = "nudExistencias", DecimalPlaces = 2, Minimum = -9999999, Maximum = 9999999 }, ref y, 150);
+            nudStockMinimo = EstiloHelper.Campo(this, "Stock mínimo:", new NumericUpDown { Name = "nudStockMinimo", DecimalPlaces = 2, Maximum = 9999999 }, ref y, 150);
 
             nudPrecio.ValueChanged += (s, e) => ActualizarPrecioConIva();
             cboTipoIva.SelectedIndexChanged += (s, e) => ActualizarPrecioConIva();

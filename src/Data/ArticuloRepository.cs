@@ -281,12 +281,14 @@ namespace POS_Sistema.Data
             };
             
             // Agregar nombre de familia si está disponible (para joins)
-            // Columnas: 0:Id, 1:Codigo, 2:Descripcion, 3:FamiliaId, 4:TipoIva, 5:Precio, 6:FechaCreacion, 7:FechaModificacion, 8:FamiliaNombre
-            if (reader.FieldCount > 8 && !reader.IsDBNull(8))
+            // FamiliaNombre va detrás de a.*, que ya incluye Existencias y StockMinimo (añadidas
+            // al final de la tabla), así que se busca como última columna y por su nombre.
+            int ultima = reader.FieldCount - 1;
+            if (reader.GetName(ultima) == "FamiliaNombre" && !reader.IsDBNull(ultima))
             {
                 // Only the queries that join Familias add this column. Without it, FamiliaNombre
                 // keeps the Articulo default.
-                a.FamiliaNombre = reader.GetString(8);
+                a.FamiliaNombre = reader.GetString(ultima);
             }
             
             // Mapear Existencias y StockMinimo

@@ -39,7 +39,7 @@ namespace POS_Sistema.Forms
 
         private void InitializeComponent()
         {
-            var btnGuardar = EstiloHelper.PrepararDialogo(this, _esNuevo ? "Nuevo Cliente" : "Editar Cliente", 560);
+            var btnGuardar = EstiloHelper.PrepararDialogo(this, _esNuevo ? "Nuevo Cliente" : "Editar Cliente", 520);
             btnGuardar.Click += BtnGuardar_Click;
 
             int y = 20;

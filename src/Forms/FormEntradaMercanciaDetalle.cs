@@ -173,9 +173,14 @@ namespace POS_Sistema.Forms
                     ForeColor = Color.White,
                     Font = new Font("Segoe UI", 9, FontStyle.Bold)
                 },
+                // Mono no completa los colores que falten en un estilo nuevo (Windows sí): sin ellos el texto no se ve.
                 DefaultCellStyle = new DataGridViewCellStyle
                 {
-                    Font = new Font("Segoe UI", 9)
+                    Font = new Font("Segoe UI", 9),
+                    ForeColor = SystemColors.ControlText,
+                    BackColor = SystemColors.Window,
+                    SelectionForeColor = SystemColors.HighlightText,
+                    SelectionBackColor = SystemColors.Highlight
                 }
             };
 

@@ -37,7 +37,7 @@ namespace POS_Sistema.Forms
 
         private void InitializeComponent()
         {
-            var btnGuardar = EstiloHelper.PrepararDialogo(this, _esNuevo ? "Nuevo Proveedor" : "Editar Proveedor", 560);
+            var btnGuardar = EstiloHelper.PrepararDialogo(this, _esNuevo ? "Nuevo Proveedor" : "Editar Proveedor", 520);
             btnGuardar.Click += BtnGuardar_Click;
 
             int y = 20;

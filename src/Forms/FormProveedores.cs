@@ -89,7 +89,8 @@ namespace POS_Sistema.Forms
                     Font = new Font("Segoe UI", 10, FontStyle.Bold),
                     Alignment = DataGridViewContentAlignment.MiddleLeft
                 },
-                DefaultCellStyle = new DataGridViewCellStyle { Font = new Font("Segoe UI", 10) },
+                // Mono no completa los colores que falten en un estilo nuevo (Windows sí): sin ellos el texto no se ve.
+                DefaultCellStyle = new DataGridViewCellStyle { Font = new Font("Segoe UI", 10), ForeColor = SystemColors.ControlText, BackColor = SystemColors.Window, SelectionForeColor = SystemColors.HighlightText, SelectionBackColor = SystemColors.Highlight },
                 AlternatingRowsDefaultCellStyle = new DataGridViewCellStyle { BackColor = Color.FromArgb(248, 249, 250) }
             };
             dgvProveedores.CellDoubleClick += (s, e) => { if (e.RowIndex >= 0) BtnEditar_Click(s, e); };
