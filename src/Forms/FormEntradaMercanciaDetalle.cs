@@ -570,6 +570,8 @@ namespace POS_Sistema.Forms
                 NumeroEntrada = txtNumeroEntrada.Text,
                 Fecha = dtpFecha.Value,
                 ProveedorId = (int)cboProveedor.SelectedValue,
+                // The list of receipts shows the supplier name stored with the receipt.
+                ProveedorNombre = ((Proveedor)cboProveedor.SelectedItem).Nombre,
                 NumeroAlbaran = txtNumeroAlbaran.Text.Trim(),
                 Observaciones = txtObservaciones.Text.Trim(),
                 Estado = EstadoEntrada.Pendiente,
