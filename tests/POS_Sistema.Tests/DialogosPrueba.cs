@@ -7,7 +7,9 @@ namespace POS_Sistema.Tests;
 internal static class DialogosPrueba
 {
     public static T Control<T>(Control raiz, string nombre) where T : Control =>
-        Todos(raiz).OfType<T>().Single(c => c.Name == nombre);
+        Todos<T>(raiz).Single(c => c.Name == nombre);
+
+    public static IEnumerable<T> Todos<T>(Control raiz) where T : Control => Todos(raiz).OfType<T>();
 
     public static Button Boton(Control raiz, string texto) =>
         Todos(raiz).OfType<Button>().Single(b => b.Text.Contains(texto));
