@@ -126,9 +126,15 @@ public class AEATEnvioServiceTests : BaseDatosTemporal
             }
         };
         cerrarAvisos.Start();
+        // El envío es async: su continuación ha de volver a este hilo, como en la aplicación.
+        var contexto = new ContextoDeEsteHilo();
+        SynchronizationContext.SetSynchronizationContext(contexto);
         Controles(form).OfType<Button>().Single(b => b.Text.Contains("Enviar pendientes")).PerformClick();
         for (var limite = DateTime.Now.AddSeconds(30); titulos.Count == 0 && DateTime.Now < limite; Thread.Sleep(20))
+        {
             Application.DoEvents();
+            contexto.Ejecutar();
+        }
 
         Assert.Equal(new[] { "Envío AEAT" }, titulos);
         Assert.True(Leer(aceptado.Id).RemitidoAEAT);
@@ -241,5 +247,22 @@ public class AEATEnvioServiceTests : BaseDatosTemporal
         var error = p.StandardError.ReadToEnd();
         p.WaitForExit();
         Assert.True(p.ExitCode == 0, error);
+    }
+}
+
+/// <summary>
+/// Runs posted continuations on the test's own thread when Ejecutar is called (Mono's
+/// WindowsFormsSynchronizationContext posts to the thread of the first form the run created).
+/// </summary>
+internal class ContextoDeEsteHilo : SynchronizationContext
+{
+    private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object?)> _cola = new();
+
+    public override void Post(SendOrPostCallback d, object? state) => _cola.Enqueue((d, state));
+
+    public void Ejecutar()
+    {
+        while (_cola.TryDequeue(out var trabajo))
+            trabajo.Item1(trabajo.Item2);
     }
 }
