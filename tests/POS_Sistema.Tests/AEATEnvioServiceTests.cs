@@ -76,9 +76,6 @@ public class AEATEnvioServiceTests : BaseDatosTemporal
         cmd.ExecuteNonQuery();
     }
 
-    private static IEnumerable<Control> Controles(Control padre) =>
-        padre.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controles(c)));
-
     private static RegistroFacturacion Leer(int id) => new RegistroFacturacionRepository().ObtenerPorId(id)!;
 
     [Fact]
@@ -111,30 +108,23 @@ public class AEATEnvioServiceTests : BaseDatosTemporal
         AlterarImporte(rechazado.Id);
         using var form = new FormEnvioAEAT();
         form.Show();
-        var grid = Controles(form).OfType<DataGridView>().Single();
+        var grid = DialogosPrueba.Todos<DataGridView>(form).Single();
         Assert.Equal(2, grid.Rows.Count);
 
-        var titulos = new List<string>();
-        using var cerrarAvisos = new System.Windows.Forms.Timer { Interval = 100 };
-        // En Mono, MessageBox es un formulario más: se cierra desde aquí para que el test no se bloquee.
-        cerrarAvisos.Tick += (s, e) =>
-        {
-            foreach (var aviso in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
-            {
-                titulos.Add(aviso.Text);
-                aviso.Close();
-            }
-        };
-        cerrarAvisos.Start();
         // El envío es async: su continuación ha de volver a este hilo, como en la aplicación.
         var contexto = new ContextoDeEsteHilo();
         SynchronizationContext.SetSynchronizationContext(contexto);
-        Controles(form).OfType<Button>().Single(b => b.Text.Contains("Enviar pendientes")).PerformClick();
-        for (var limite = DateTime.Now.AddSeconds(30); titulos.Count == 0 && DateTime.Now < limite; Thread.Sleep(20))
+        var enviar = DialogosPrueba.Todos<Button>(form).Single(b => b.Text.Contains("Enviar pendientes"));
+        var titulos = DialogosPrueba.ContestandoMensajes(() =>
         {
-            Application.DoEvents();
-            contexto.Ejecutar();
-        }
+            enviar.PerformClick();
+            // The button comes back on in the last continuation, just before the summary box.
+            for (var limite = DateTime.Now.AddSeconds(30); !enviar.Enabled && DateTime.Now < limite; Thread.Sleep(20))
+            {
+                Application.DoEvents();
+                contexto.Ejecutar();
+            }
+        }, DialogResult.OK);
 
         Assert.Equal(new[] { "Envío AEAT" }, titulos);
         Assert.True(Leer(aceptado.Id).RemitidoAEAT);

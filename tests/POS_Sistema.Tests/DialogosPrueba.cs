@@ -14,7 +14,7 @@ internal static class DialogosPrueba
     public static Button Boton(Control raiz, string texto) =>
         Todos(raiz).OfType<Button>().Single(b => b.Text.Contains(texto));
 
-    private static IEnumerable<Control> Todos(Control raiz) =>
+    public static IEnumerable<Control> Todos(Control raiz) =>
         raiz.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Todos(c)));
 
     /// <summary>

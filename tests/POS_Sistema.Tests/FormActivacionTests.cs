@@ -4,30 +4,6 @@ using POS_Sistema.Helpers;
 
 namespace POS_Sistema.Tests;
 
-/// <summary>
-/// Closes the message boxes an action shows (Mono's MessageBox.Show would otherwise wait forever)
-/// and returns their captions.
-/// </summary>
-internal static class Mensajes
-{
-    public static List<string> Cerrar(Action accion)
-    {
-        var titulos = new List<string>();
-        using var timer = new System.Windows.Forms.Timer { Interval = 100 };
-        timer.Tick += (s, e) =>
-        {
-            foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
-            {
-                titulos.Add(f.Text);
-                f.Close();
-            }
-        };
-        timer.Start();
-        accion();
-        return titulos;
-    }
-}
-
 public class FormActivacionTests : BaseDatosTemporal
 {
     [Fact]
@@ -41,10 +17,10 @@ public class FormActivacionTests : BaseDatosTemporal
         {
             using var form = new FormActivacion();
             form.Show();
-            var activar = FormConfiguracionTests.C<Button>(form, "btnActivar");
-            var avisos = Mensajes.Cerrar(activar.PerformClick);
-            FormConfiguracionTests.C<TextBox>(form, "txtClave").Text = "0123456789ABCDEF";
-            avisos.AddRange(Mensajes.Cerrar(activar.PerformClick));
+            var activar = DialogosPrueba.Control<Button>(form, "btnActivar");
+            var avisos = DialogosPrueba.ContestandoMensajes(activar.PerformClick, DialogResult.OK);
+            DialogosPrueba.Control<TextBox>(form, "txtClave").Text = "0123456789ABCDEF";
+            avisos.AddRange(DialogosPrueba.ContestandoMensajes(activar.PerformClick, DialogResult.OK));
 
             Assert.Equal(new[] { "Clave requerida", "Clave incorrecta" }, avisos);
             Assert.NotEqual(DialogResult.OK, form.DialogResult);

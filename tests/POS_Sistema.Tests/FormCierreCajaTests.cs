@@ -6,8 +6,6 @@ namespace POS_Sistema.Tests;
 
 public class FormCierreCajaTests : BaseDatosTemporal
 {
-    private static IEnumerable<Control> Todos(Control c) => c.Controls.Cast<Control>().SelectMany(h => new[] { h }.Concat(Todos(h)));
-
     [Fact]
     public void Cierre_TotalesPorFormaDePagoDelDiaYDiferenciaDelEfectivoContado()
     {
@@ -29,23 +27,23 @@ public class FormCierreCajaTests : BaseDatosTemporal
 
         using var form = new FormCierreCaja();
         form.Show();
-        var formasPago = Todos(form).OfType<DataGridView>().First(g => g.Columns.Contains("Neto"));
+        var formasPago = DialogosPrueba.Todos<DataGridView>(form).First(g => g.Columns.Contains("Neto"));
         string Fila(string forma) => string.Join("|", formasPago.Rows.Cast<DataGridViewRow>()
             .First(r => (string)r.Cells["FormaPago"].Value == forma).Cells.Cast<DataGridViewCell>().Skip(1).Select(c => c.Value));
 
         // Hoy: efectivo 4 unidades vendidas (48,40) y 1 devuelta (12,10); tarjeta 2 (24,20).
         Assert.Equal($"2|{48.40m:N2}|{-12.10m:N2}|{36.30m:N2}", Fila("Efectivo"));
         Assert.Equal($"1|{24.20m:N2}|{0m:N2}|{24.20m:N2}", Fila("Tarjeta"));
-        Assert.Equal(4, Todos(form).OfType<DataGridView>().First(g => g.Columns.Contains("Hora")).Rows.Count);
+        Assert.Equal(4, DialogosPrueba.Todos<DataGridView>(form).First(g => g.Columns.Contains("Hora")).Rows.Count);
 
-        Todos(form).OfType<TextBox>().First().Text = "30";
-        Assert.Contains(Todos(form).OfType<Label>(), l => l.Text == $"Faltan {6.30m:N2} €");
-        Todos(form).OfType<TextBox>().First().Text = "36.30".Replace(".", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
-        Assert.Contains(Todos(form).OfType<Label>(), l => l.Text == "Caja cuadrada");
+        DialogosPrueba.Todos<TextBox>(form).First().Text = "30";
+        Assert.Contains(DialogosPrueba.Todos<Label>(form), l => l.Text == $"Faltan {6.30m:N2} €");
+        DialogosPrueba.Todos<TextBox>(form).First().Text = "36.30".Replace(".", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
+        Assert.Contains(DialogosPrueba.Todos<Label>(form), l => l.Text == "Caja cuadrada");
 
-        Todos(form).OfType<DateTimePicker>().First().Value = DateTime.Today.AddDays(-1);
+        DialogosPrueba.Todos<DateTimePicker>(form).First().Value = DateTime.Today.AddDays(-1);
         Assert.Equal($"1|{60.50m:N2}|{0m:N2}|{60.50m:N2}", Fila("Efectivo"));
         Assert.Single(formasPago.Rows.Cast<DataGridViewRow>());
-        Assert.Contains(Todos(form).OfType<Label>(), l => l.Text == $"Efectivo esperado: {60.50m:N2} €");
+        Assert.Contains(DialogosPrueba.Todos<Label>(form), l => l.Text == $"Efectivo esperado: {60.50m:N2} €");
     }
 }

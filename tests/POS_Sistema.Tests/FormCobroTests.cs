@@ -5,8 +5,7 @@ namespace POS_Sistema.Tests;
 
 public class FormCobroTests : BaseDatosTemporal
 {
-    private static IEnumerable<Control> Todos(Control c) => c.Controls.Cast<Control>().SelectMany(h => new[] { h }.Concat(Todos(h)));
-    private static T Buscar<T>(Form f, string texto = "") where T : Control => Todos(f).OfType<T>().First(c => c.Text.Contains(texto));
+    private static T Buscar<T>(Form f, string texto = "") where T : Control => DialogosPrueba.Todos<T>(f).First(c => c.Text.Contains(texto));
 
     private static Venta VentaDe(Cliente cliente, params (Articulo Articulo, decimal Cantidad)[] lineas)
     {
@@ -51,7 +50,7 @@ public class FormCobroTests : BaseDatosTemporal
         aceptar.PerformClick();
 
         Assert.False(aceptar.Enabled);
-        Assert.Contains(Todos(form).OfType<Label>(), l => l.Text.StartsWith("Falta"));
+        Assert.Contains(DialogosPrueba.Todos<Label>(form), l => l.Text.StartsWith("Falta"));
         Assert.Equal(DialogResult.None, form.DialogResult);
         Assert.Empty(new VentaRepository().BuscarPorNumeroTicket(""));
     }

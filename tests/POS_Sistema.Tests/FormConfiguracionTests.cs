@@ -6,8 +6,6 @@ namespace POS_Sistema.Tests;
 
 public class FormConfiguracionTests : BaseDatosTemporal
 {
-    internal static T C<T>(Control raiz, string nombre) where T : Control => (T)raiz.Controls.Find(nombre, true).Single();
-
     [Fact]
     public void Guardar_PrimerArranque_GuardaYSeLeeAlReabrir()
     {
@@ -20,22 +18,22 @@ public class FormConfiguracionTests : BaseDatosTemporal
         using (var form = new FormConfiguracion())
         {
             form.Show();
-            C<TextBox>(form, "txtCIF").Text = "b87654321";
-            C<TextBox>(form, "txtNombre").Text = "Tienda Nueva SL";
-            C<TextBox>(form, "txtLocalidad").Text = "Zaragoza";
-            C<TextBox>(form, "txtCorreo").Text = "tienda@example.com";
-            C<NumericUpDown>(form, "nudTerminal").Value = 3;
-            var cbo = C<ComboBox>(form, "cboImpresoraTickets");
+            DialogosPrueba.Control<TextBox>(form, "txtCIF").Text = "b87654321";
+            DialogosPrueba.Control<TextBox>(form, "txtNombre").Text = "Tienda Nueva SL";
+            DialogosPrueba.Control<TextBox>(form, "txtLocalidad").Text = "Zaragoza";
+            DialogosPrueba.Control<TextBox>(form, "txtCorreo").Text = "tienda@example.com";
+            DialogosPrueba.Control<NumericUpDown>(form, "nudTerminal").Value = 3;
+            var cbo = DialogosPrueba.Control<ComboBox>(form, "cboImpresoraTickets");
             cbo.SelectedIndex = cbo.Items.Count - 1;
             impresora = cbo.SelectedItem;
-            C<CheckBox>(form, "chkBackupActivo").Checked = true;
-            C<TextBox>(form, "txtFtpServidor").Text = "127.0.0.1";
-            C<NumericUpDown>(form, "nudFtpPuerto").Value = 2121;
-            C<TextBox>(form, "txtFtpUsuario").Text = "tpv";
-            C<TextBox>(form, "txtFtpPassword").Text = "secreta";
-            C<TextBox>(form, "txtFtpRuta").Text = "/copias";
-            C<TextBox>(form, "txtBackupHora").Text = "22:30";
-            C<Button>(form, "btnGuardar").PerformClick();
+            DialogosPrueba.Control<CheckBox>(form, "chkBackupActivo").Checked = true;
+            DialogosPrueba.Control<TextBox>(form, "txtFtpServidor").Text = "127.0.0.1";
+            DialogosPrueba.Control<NumericUpDown>(form, "nudFtpPuerto").Value = 2121;
+            DialogosPrueba.Control<TextBox>(form, "txtFtpUsuario").Text = "tpv";
+            DialogosPrueba.Control<TextBox>(form, "txtFtpPassword").Text = "secreta";
+            DialogosPrueba.Control<TextBox>(form, "txtFtpRuta").Text = "/copias";
+            DialogosPrueba.Control<TextBox>(form, "txtBackupHora").Text = "22:30";
+            DialogosPrueba.Control<Button>(form, "btnGuardar").PerformClick();
             Assert.Equal(DialogResult.OK, form.DialogResult);
         }
 
@@ -46,10 +44,10 @@ public class FormConfiguracionTests : BaseDatosTemporal
         Assert.Equal("Tienda Nueva SL", TituloHelper.NombreEmpresa);
 
         using var otra = new FormConfiguracion();
-        Assert.Equal("tienda@example.com", C<TextBox>(otra, "txtCorreo").Text);
-        Assert.Equal(impresora, C<ComboBox>(otra, "cboImpresoraTickets").SelectedItem);
-        Assert.Equal("22:30", C<TextBox>(otra, "txtBackupHora").Text);
-        Assert.Equal("Nunca", C<Label>(otra, "lblUltimoBackup").Text);
+        Assert.Equal("tienda@example.com", DialogosPrueba.Control<TextBox>(otra, "txtCorreo").Text);
+        Assert.Equal(impresora, DialogosPrueba.Control<ComboBox>(otra, "cboImpresoraTickets").SelectedItem);
+        Assert.Equal("22:30", DialogosPrueba.Control<TextBox>(otra, "txtBackupHora").Text);
+        Assert.Equal("Nunca", DialogosPrueba.Control<Label>(otra, "lblUltimoBackup").Text);
     }
 
     [Fact]
@@ -57,13 +55,13 @@ public class FormConfiguracionTests : BaseDatosTemporal
     {
         using var form = new FormConfiguracion();
         form.Show();
-        var guardar = C<Button>(form, "btnGuardar");
-        C<TextBox>(form, "txtCIF").Text = "  ";
-        C<TextBox>(form, "txtNombre").Text = "Otro Nombre";
-        var avisos = Mensajes.Cerrar(guardar.PerformClick);
-        C<TextBox>(form, "txtCIF").Text = "B11111111";
-        C<TextBox>(form, "txtNombre").Text = "";
-        avisos.AddRange(Mensajes.Cerrar(guardar.PerformClick));
+        var guardar = DialogosPrueba.Control<Button>(form, "btnGuardar");
+        DialogosPrueba.Control<TextBox>(form, "txtCIF").Text = "  ";
+        DialogosPrueba.Control<TextBox>(form, "txtNombre").Text = "Otro Nombre";
+        var avisos = DialogosPrueba.ContestandoMensajes(guardar.PerformClick, DialogResult.OK);
+        DialogosPrueba.Control<TextBox>(form, "txtCIF").Text = "B11111111";
+        DialogosPrueba.Control<TextBox>(form, "txtNombre").Text = "";
+        avisos.AddRange(DialogosPrueba.ContestandoMensajes(guardar.PerformClick, DialogResult.OK));
 
         Assert.Equal(new[] { "Datos incompletos", "Datos incompletos" }, avisos);
         Assert.NotEqual(DialogResult.OK, form.DialogResult);
@@ -77,16 +75,16 @@ public class FormConfiguracionTests : BaseDatosTemporal
         using (var form = new FormConfiguracion())
         {
             form.Show();
-            C<CheckBox>(form, "chkVfActivo").Checked = true;
-            C<ComboBox>(form, "cboVfModo").SelectedIndex = 1;
-            C<TextBox>(form, "txtVfNifProductor").Text = "b99999999";
-            C<TextBox>(form, "txtVfNombreProductor").Text = "Software TPV SL";
-            C<TextBox>(form, "txtVfInstalacion").Text = "002";
-            C<TextBox>(form, "txtVfUrl").Text = "http://127.0.0.1:8080/verifactu";
-            C<CheckBox>(form, "chkVfPruebas").Checked = false;
-            C<TextBox>(form, "txtVfCertificado").Text = "cert/empresa.pfx";
-            C<TextBox>(form, "txtVfPassword").Text = "clave-cert";
-            C<Button>(form, "btnGuardar").PerformClick();
+            DialogosPrueba.Control<CheckBox>(form, "chkVfActivo").Checked = true;
+            DialogosPrueba.Control<ComboBox>(form, "cboVfModo").SelectedIndex = 1;
+            DialogosPrueba.Control<TextBox>(form, "txtVfNifProductor").Text = "b99999999";
+            DialogosPrueba.Control<TextBox>(form, "txtVfNombreProductor").Text = "Software TPV SL";
+            DialogosPrueba.Control<TextBox>(form, "txtVfInstalacion").Text = "002";
+            DialogosPrueba.Control<TextBox>(form, "txtVfUrl").Text = "http://127.0.0.1:8080/verifactu";
+            DialogosPrueba.Control<CheckBox>(form, "chkVfPruebas").Checked = false;
+            DialogosPrueba.Control<TextBox>(form, "txtVfCertificado").Text = "cert/empresa.pfx";
+            DialogosPrueba.Control<TextBox>(form, "txtVfPassword").Text = "clave-cert";
+            DialogosPrueba.Control<Button>(form, "btnGuardar").PerformClick();
         }
 
         var cfg = new RegistroFacturacionRepository().ObtenerConfiguracion()!;
@@ -98,9 +96,9 @@ public class FormConfiguracionTests : BaseDatosTemporal
         using (var form = new FormConfiguracion())
         {
             form.Show();
-            Assert.True(C<CheckBox>(form, "chkVfActivo").Checked);
-            C<CheckBox>(form, "chkVfActivo").Checked = false;
-            C<Button>(form, "btnGuardar").PerformClick();
+            Assert.True(DialogosPrueba.Control<CheckBox>(form, "chkVfActivo").Checked);
+            DialogosPrueba.Control<CheckBox>(form, "chkVfActivo").Checked = false;
+            DialogosPrueba.Control<Button>(form, "btnGuardar").PerformClick();
         }
         cfg = new RegistroFacturacionRepository().ObtenerConfiguracion()!;
         Assert.False(cfg.Activo);

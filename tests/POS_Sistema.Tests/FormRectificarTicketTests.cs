@@ -6,8 +6,6 @@ namespace POS_Sistema.Tests;
 
 public class FormRectificarTicketTests : BaseDatosTemporal
 {
-    private static IEnumerable<Control> Todos(Control c) => c.Controls.Cast<Control>().SelectMany(h => new[] { h }.Concat(Todos(h)));
-
     [Fact]
     public void Rectificacion_DevuelveLasLineasElegidasMarcaElOriginalYGuardaRegistroR5()
     {
@@ -20,10 +18,10 @@ public class FormRectificarTicketTests : BaseDatosTemporal
 
         using var form = new FormRectificarTicket();
         form.Show();
-        var grids = Todos(form).OfType<DataGridView>().ToList();
+        var grids = DialogosPrueba.Todos<DataGridView>(form).ToList();
         var (tickets, lineas) = (grids.First(g => g.Columns.Contains("Numero")), grids.First(g => g.Columns.Contains("Cantidad")));
-        Todos(form).OfType<TextBox>().First().Text = "000001";
-        var buscar = Todos(form).OfType<Button>().First(c => c.Text.Contains("Buscar"));
+        DialogosPrueba.Todos<TextBox>(form).First().Text = "000001";
+        var buscar = DialogosPrueba.Todos<Button>(form).First(c => c.Text.Contains("Buscar"));
         buscar.PerformClick();
         Assert.Equal(1, tickets.Rows.Count);
         tickets.CurrentCell = tickets.Rows[0].Cells[0];
@@ -32,8 +30,8 @@ public class FormRectificarTicketTests : BaseDatosTemporal
         Assert.Equal(2, lineas.Rows.Count);
         lineas.Rows[0].Cells["Cantidad"].Value = 1m;
         lineas.CurrentCell = lineas.Rows[1].Cells["Codigo"];
-        Todos(form).OfType<Button>().First(c => c.Text.Contains("Quitar")).PerformClick();
-        Assert.Contains(Todos(form).OfType<Label>(), l => l.Text == $"Total a devolver: {12.10m:N2} €");
+        DialogosPrueba.Todos<Button>(form).First(c => c.Text.Contains("Quitar")).PerformClick();
+        Assert.Contains(DialogosPrueba.Todos<Label>(form), l => l.Text == $"Total a devolver: {12.10m:N2} €");
         Assert.True(form.GuardarRectificativo());
 
         var original = repo.ObtenerPorNumeroTicket("01-000001")!;
