@@ -106,6 +106,9 @@ namespace POS_Sistema.Forms
                 // Stopping before Close keeps further ticks from running against a closing form.
                 _timer.Stop();
                 Close();
+                // Mono ignores Close while another form is shown modally (the till), so the
+                // toast would stay on screen for good; Dispose removes it.
+                if (!IsDisposed) Dispose();
             }
         }
 
