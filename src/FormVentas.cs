@@ -967,7 +967,11 @@ public class FormVentas : Form
     {
         // Recrear BindingList para forzar actualización completa
         bindingList = new BindingList<LineaVenta>(_ventaActual.Lineas);
+        // Unbinding first: Mono's grid otherwise keeps the old current row and throws when the
+        // new list is shorter (removing the last line, a new sale after one with more lines).
+        dgvTicket.DataSource = null;
         bindingSource.DataSource = bindingList;
+        dgvTicket.DataSource = bindingSource;
 
         lblNumArticulos.Text = $"{_ventaActual.TotalUnidades:N0} arts.";
         lblTotalBase.Text = $"Base: {_ventaActual.TotalBase:N2}";
