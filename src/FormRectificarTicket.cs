@@ -51,11 +51,11 @@ public class FormRectificarTicket : Form
         txtNumero = new TextBox { Location = new Point(385, 21), Size = new Size(200, 30), Font = new Font("Segoe UI", 11) };
         txtNumero.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) { BuscarTickets(); e.SuppressKeyPress = true; } };
         panelSuperior.Controls.Add(txtNumero);
-        btnBuscar = CrearBoton("🔍 Buscar", new Point(595, 18), 110, Color.FromArgb(52, 152, 219));
+        btnBuscar = EstiloHelper.Boton("🔍 Buscar", EstiloHelper.Azul, 595, 18, 110);
         btnBuscar.Click += (s, e) => BuscarTickets();
         panelSuperior.Controls.Add(btnBuscar);
 
-        dgvTickets = CrearGrid();
+        dgvTickets = EstiloHelper.RejillaConsulta();
         dgvTickets.Dock = DockStyle.Top;
         dgvTickets.Height = 190;
         dgvTickets.Columns.Add(new DataGridViewTextBoxColumn { Name = "Numero", HeaderText = "Nº Ticket", Width = 130 });
@@ -76,7 +76,7 @@ public class FormRectificarTicket : Form
             Padding = new Padding(10, 0, 0, 0)
         };
 
-        dgvLineas = CrearGrid();
+        dgvLineas = EstiloHelper.RejillaConsulta();
         dgvLineas.Dock = DockStyle.Fill;
         dgvLineas.ReadOnly = false;
         dgvLineas.AutoGenerateColumns = false;
@@ -91,16 +91,15 @@ public class FormRectificarTicket : Form
         dgvLineas.CellValueChanged += DgvLineas_CellValueChanged;
 
         var panelBotones = new Panel { Dock = DockStyle.Bottom, Height = 60, BackColor = Color.FromArgb(240, 240, 245), Padding = new Padding(15) };
-        btnQuitarLinea = CrearBoton("🗑️ Quitar línea", new Point(15, 12), 140, Color.FromArgb(231, 76, 60));
+        btnQuitarLinea = EstiloHelper.Boton("🗑️ Quitar línea", EstiloHelper.Rojo, 15, 12, 140);
         btnQuitarLinea.Click += BtnQuitarLinea_Click;
         panelBotones.Controls.Add(btnQuitarLinea);
         lblTotal = new Label { Text = "Total a devolver: 0,00 €", Location = new Point(175, 18), AutoSize = true, Font = new Font("Segoe UI", 12, FontStyle.Bold), ForeColor = Color.FromArgb(45, 52, 70) };
         panelBotones.Controls.Add(lblTotal);
-        btnConfirmar = CrearBoton("✅ Confirmar rectificación", new Point(560, 12), 230, Color.FromArgb(46, 204, 113));
-        btnConfirmar.Font = new Font("Segoe UI", 10, FontStyle.Bold);
+        btnConfirmar = EstiloHelper.Boton("✅ Confirmar rectificación", EstiloHelper.Verde, 560, 12, 230);
         btnConfirmar.Click += BtnConfirmar_Click;
         panelBotones.Controls.Add(btnConfirmar);
-        btnCerrar = CrearBoton("Cerrar", new Point(800, 12), 100, Color.FromArgb(149, 165, 166));
+        btnCerrar = EstiloHelper.Boton("Cerrar", EstiloHelper.Gris, 800, 12, 100);
         btnCerrar.Click += (s, e) => Close();
         panelBotones.Controls.Add(btnCerrar);
 
@@ -110,39 +109,6 @@ public class FormRectificarTicket : Form
         Controls.Add(dgvTickets);
         Controls.Add(panelSuperior);
         Controls.Add(panelBotones);
-    }
-
-    private static Button CrearBoton(string texto, Point posicion, int ancho, Color color)
-    {
-        var btn = new Button { Text = texto, Location = posicion, Size = new Size(ancho, 36), BackColor = color, ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 10), Cursor = Cursors.Hand };
-        btn.FlatAppearance.BorderSize = 0;
-        return btn;
-    }
-
-    private static DataGridView CrearGrid()
-    {
-        return new DataGridView
-        {
-            AllowUserToAddRows = false,
-            AllowUserToDeleteRows = false,
-            ReadOnly = true,
-            SelectionMode = DataGridViewSelectionMode.FullRowSelect,
-            MultiSelect = false,
-            BackgroundColor = Color.White,
-            BorderStyle = BorderStyle.None,
-            RowHeadersVisible = false,
-            EnableHeadersVisualStyles = false,
-            ColumnHeadersHeight = 36,
-            ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing,
-            RowTemplate = { Height = 30 },
-            ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle
-            {
-                BackColor = Color.FromArgb(52, 73, 94),
-                ForeColor = Color.White,
-                Font = new Font("Segoe UI", 10, FontStyle.Bold)
-            },
-            AlternatingRowsDefaultCellStyle = new DataGridViewCellStyle { BackColor = Color.FromArgb(248, 249, 250) }
-        };
     }
 
     private void BuscarTickets()

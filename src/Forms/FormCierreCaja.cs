@@ -42,7 +42,7 @@ public class FormCierreCaja : Form
         dtpFecha.ValueChanged += (s, e) => CargarDia();
         panelSuperior.Controls.Add(dtpFecha);
 
-        dgvTickets = CrearGrid();
+        dgvTickets = EstiloHelper.RejillaConsulta();
         dgvTickets.Dock = DockStyle.Fill;
         dgvTickets.Columns.Add(new DataGridViewTextBoxColumn { Name = "Numero", HeaderText = "Nº Ticket", Width = 130 });
         dgvTickets.Columns.Add(new DataGridViewTextBoxColumn { Name = "Hora", HeaderText = "Hora", Width = 80 });
@@ -51,7 +51,7 @@ public class FormCierreCaja : Form
         dgvTickets.Columns.Add(new DataGridViewTextBoxColumn { Name = "FormaPago", HeaderText = "Forma de pago", Width = 120 });
         dgvTickets.Columns.Add(new DataGridViewTextBoxColumn { Name = "Total", HeaderText = "Total", Width = 100, DefaultCellStyle = { Alignment = DataGridViewContentAlignment.MiddleRight } });
 
-        dgvFormasPago = CrearGrid();
+        dgvFormasPago = EstiloHelper.RejillaConsulta();
         dgvFormasPago.Dock = DockStyle.Bottom;
         dgvFormasPago.Height = 130;
         dgvFormasPago.Columns.Add(new DataGridViewTextBoxColumn { Name = "FormaPago", HeaderText = "Forma de pago", AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill });
@@ -78,32 +78,6 @@ public class FormCierreCaja : Form
         Controls.Add(dgvFormasPago);
         Controls.Add(panelSuperior);
         Controls.Add(panelCuadre);
-    }
-
-    private static DataGridView CrearGrid()
-    {
-        return new DataGridView
-        {
-            AllowUserToAddRows = false,
-            AllowUserToDeleteRows = false,
-            ReadOnly = true,
-            SelectionMode = DataGridViewSelectionMode.FullRowSelect,
-            MultiSelect = false,
-            BackgroundColor = Color.White,
-            BorderStyle = BorderStyle.None,
-            RowHeadersVisible = false,
-            EnableHeadersVisualStyles = false,
-            ColumnHeadersHeight = 36,
-            ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing,
-            RowTemplate = { Height = 30 },
-            ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle
-            {
-                BackColor = Color.FromArgb(52, 73, 94),
-                ForeColor = Color.White,
-                Font = new Font("Segoe UI", 10, FontStyle.Bold)
-            },
-            AlternatingRowsDefaultCellStyle = new DataGridViewCellStyle { BackColor = Color.FromArgb(248, 249, 250) }
-        };
     }
 
     /// <summary>

@@ -59,6 +59,35 @@ namespace POS_Sistema.Helpers
         }
 
         /// <summary>
+        /// Rejilla de consulta de solo lectura que rellena sus columnas sola.
+        /// </summary>
+        public static DataGridView RejillaConsulta()
+        {
+            return new DataGridView
+            {
+                AllowUserToAddRows = false,
+                AllowUserToDeleteRows = false,
+                ReadOnly = true,
+                SelectionMode = DataGridViewSelectionMode.FullRowSelect,
+                MultiSelect = false,
+                BackgroundColor = Color.White,
+                BorderStyle = BorderStyle.None,
+                RowHeadersVisible = false,
+                EnableHeadersVisualStyles = false,
+                ColumnHeadersHeight = 36,
+                ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing,
+                RowTemplate = { Height = 30 },
+                ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle
+                {
+                    BackColor = Color.FromArgb(52, 73, 94),
+                    ForeColor = Color.White,
+                    Font = new Font("Segoe UI", 10, FontStyle.Bold)
+                },
+                AlternatingRowsDefaultCellStyle = new DataGridViewCellStyle { BackColor = Color.FromArgb(248, 249, 250) }
+            };
+        }
+
+        /// <summary>
         /// Añade a la rejilla una columna ligada a la propiedad del mismo nombre.
         /// </summary>
         public static void Columna(DataGridView dgv, string propiedad, string cabecera, float peso = 100, string? formato = null)
