@@ -188,9 +188,14 @@ namespace POS_Sistema.Forms
                     Font = new Font("Segoe UI", 10, FontStyle.Bold),
                     Alignment = DataGridViewContentAlignment.MiddleLeft
                 },
+                // Mono no completa los colores que falten en un estilo nuevo (Windows sí): sin ellos el texto no se ve.
                 DefaultCellStyle = new DataGridViewCellStyle
                 {
-                    Font = new Font("Segoe UI", 10)
+                    Font = new Font("Segoe UI", 10),
+                    ForeColor = SystemColors.ControlText,
+                    BackColor = SystemColors.Window,
+                    SelectionForeColor = SystemColors.HighlightText,
+                    SelectionBackColor = SystemColors.Highlight
                 },
                 AlternatingRowsDefaultCellStyle = new DataGridViewCellStyle
                 {
