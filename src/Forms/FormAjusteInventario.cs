@@ -114,6 +114,9 @@ public class FormAjusteInventario : Form
         };
         dgvArticulos.SelectionChanged += DgvArticulos_SelectionChanged;
         tab.Controls.Add(dgvArticulos);
+        // Docking runs from the last control added back to the first, so the Fill grid must come
+        // to the front to take only the space the two panels leave.
+        dgvArticulos.BringToFront();
     }
 
     private void CrearControlesAjuste()
