@@ -1,4 +1,5 @@
 using POS_Sistema.Data;
+using POS_Sistema.Helpers;
 using POS_Sistema.Models;
 using POS_Sistema.Services;
 
@@ -62,11 +63,11 @@ namespace POS_Sistema.Forms
             pnlFiltros.Controls.Add(lblTotal);
 
             var pnlBotones = new Panel { Dock = DockStyle.Bottom, Height = 60, BackColor = Color.FromArgb(240, 240, 245), Padding = new Padding(15) };
-            btnEnviarPendientes = CrearBoton("📤 Enviar pendientes", 15, 210, Color.FromArgb(46, 125, 50), BtnEnviarPendientes_Click);
-            btnReenviar = CrearBoton("🔁 Reenviar", 235, 130, Color.FromArgb(52, 152, 219), BtnReenviar_Click);
-            btnVerDetalle = CrearBoton("🔍 Ver detalle", 375, 150, Color.FromArgb(155, 89, 182), BtnVerDetalle_Click);
-            btnVerificarCadena = CrearBoton("🔗 Verificar cadena", 535, 190, Color.FromArgb(230, 126, 34), BtnVerificarCadena_Click);
-            btnCerrar = CrearBoton("Cerrar", 1050, 100, Color.FromArgb(149, 165, 166), (s, e) => Close());
+            btnEnviarPendientes = EstiloHelper.Boton("📤 Enviar pendientes", Color.FromArgb(46, 125, 50), 15, 12, 210, BtnEnviarPendientes_Click);
+            btnReenviar = EstiloHelper.Boton("🔁 Reenviar", Color.FromArgb(52, 152, 219), 235, 12, 130, BtnReenviar_Click);
+            btnVerDetalle = EstiloHelper.Boton("🔍 Ver detalle", Color.FromArgb(155, 89, 182), 375, 12, 150, BtnVerDetalle_Click);
+            btnVerificarCadena = EstiloHelper.Boton("🔗 Verificar cadena", Color.FromArgb(230, 126, 34), 535, 12, 190, BtnVerificarCadena_Click);
+            btnCerrar = EstiloHelper.Boton("Cerrar", Color.FromArgb(149, 165, 166), 1050, 12, 100, (s, e) => Close());
             btnCerrar.Font = new Font("Segoe UI", 10);
             pnlBotones.Controls.AddRange(new Control[] { btnEnviarPendientes, btnReenviar, btnVerDetalle, btnVerificarCadena, btnCerrar });
 
@@ -111,14 +112,6 @@ namespace POS_Sistema.Forms
             this.Controls.Add(dgvRegistros);
             this.Controls.Add(pnlBotones);
             this.Controls.Add(pnlFiltros);
-        }
-
-        private static Button CrearBoton(string texto, int x, int ancho, Color color, EventHandler clic)
-        {
-            var boton = new Button { Text = texto, Location = new Point(x, 12), Size = new Size(ancho, 36), BackColor = color, ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 10, FontStyle.Bold), Cursor = Cursors.Hand };
-            boton.FlatAppearance.BorderSize = 0;
-            boton.Click += clic;
-            return boton;
         }
 
         private void CargarRegistros()

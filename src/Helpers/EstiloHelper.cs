@@ -12,7 +12,7 @@ namespace POS_Sistema.Helpers
         public static readonly Color Gris = Color.FromArgb(149, 165, 166);
         public static readonly Color Fondo = Color.FromArgb(240, 240, 245);
 
-        public static Button Boton(string texto, Color color, int x, int y, int ancho = 120)
+        public static Button Boton(string texto, Color color, int x, int y, int ancho = 120, EventHandler? clic = null)
         {
             var btn = new Button
             {
@@ -26,6 +26,7 @@ namespace POS_Sistema.Helpers
                 Cursor = Cursors.Hand
             };
             btn.FlatAppearance.BorderSize = 0;
+            if (clic != null) btn.Click += clic;
             return btn;
         }
 
