@@ -302,7 +302,7 @@ namespace POS_Sistema
 
         private void BtnNuevo_Click(object sender, EventArgs e)
         {
-            var frm = new FormArticuloDetalle(null);
+            using var frm = new FormArticuloDetalle(null);
             // Null tells the detail form to create a new article. The list is reloaded only on OK,
             // so a cancelled dialog keeps the current filter view.
             if (frm.ShowDialog(this) == DialogResult.OK)
@@ -336,7 +336,7 @@ namespace POS_Sistema
             POS_Sistema.Models.Articulo articulo = dgvArticulos.CurrentRow.DataBoundItem as POS_Sistema.Models.Articulo;
             if (articulo == null) return;
 
-            var frm = new FormArticuloDetalle(articulo);
+            using var frm = new FormArticuloDetalle(articulo);
             if (frm.ShowDialog(this) == DialogResult.OK)
             {
                 CargarArticulos();

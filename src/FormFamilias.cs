@@ -238,7 +238,7 @@ namespace POS_Sistema
 
         private void BtnNuevo_Click(object? sender, EventArgs e)
         {
-            var frmDetalle = new FormFamiliaDetalle(null);
+            using var frmDetalle = new FormFamiliaDetalle(null);
             if (frmDetalle.ShowDialog(this) == DialogResult.OK)
             {
                 CargarFamilias();
@@ -268,7 +268,7 @@ namespace POS_Sistema
             var familia = dgvFamilias.CurrentRow.DataBoundItem as Models.Familia;
             if (familia == null) return;
 
-            var frmDetalle = new FormFamiliaDetalle(familia);
+            using var frmDetalle = new FormFamiliaDetalle(familia);
             if (frmDetalle.ShowDialog(this) == DialogResult.OK)
             {
                 CargarFamilias();

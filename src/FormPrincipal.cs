@@ -426,19 +426,22 @@ namespace POS_Sistema
         #region Eventos
 
         /// <summary>
-        /// This dialog is shown modally and is not disposed when it closes, unlike the dialogs that
-        /// are opened inside a using block.
+        /// The using block disposes the dialog once ShowDialog returns, as for the other dialogs.
         /// </summary>
         private void BtnVentas_Click(object? sender, EventArgs e)
         {
-            var formVentas = new FormVentas();
-            formVentas.ShowDialog(this);
+            using (var formVentas = new FormVentas())
+            {
+                formVentas.ShowDialog(this);
+            }
         }
 
         private void BtnProductos_Click(object? sender, EventArgs e)
         {
-            var formArticulos = new FormArticulos();
-            formArticulos.ShowDialog(this);
+            using (var formArticulos = new FormArticulos())
+            {
+                formArticulos.ShowDialog(this);
+            }
         }
 
         /// <summary>
@@ -622,8 +625,10 @@ namespace POS_Sistema
 
         private void BtnConfiguracion_Click(object? sender, EventArgs e)
         {
-            var formConfig = new FormConfiguracion();
-            formConfig.ShowDialog(this);
+            using (var formConfig = new FormConfiguracion())
+            {
+                formConfig.ShowDialog(this);
+            }
         }
 
         private void BtnEnvioAEAT_Click(object? sender, EventArgs e)

@@ -8,8 +8,8 @@ using POS_Sistema.Services;
 namespace POS_Sistema;
 
 /// <summary>
-/// Crea un ticket rectificativo (serie R) a partir de un ticket aún no rectificado. Las líneas son
-/// las unidades que se devuelven, en positivo: al guardar, el stock vuelve y el original queda
+/// Crea un ticket rectificativo (serie R) a partir de un ticket aún no rectificado. Rectifica el
+/// ticket entero: todas sus líneas, en positivo. Al guardar, el stock vuelve y el original queda
 /// marcado como rectificado.
 /// </summary>
 public class FormRectificarTicket : Form
@@ -20,15 +20,12 @@ public class FormRectificarTicket : Form
     private Label lblOriginal;
     private DataGridView dgvLineas;
     private Label lblTotal;
-    private Button btnQuitarLinea;
     private Button btnConfirmar;
     private Button btnCerrar;
 
     private readonly VentaRepository _ventaRepository = new VentaRepository();
     private List<Venta> _tickets = new List<Venta>();
     private Venta? _rectificativo;
-    // Unidades vendidas de cada línea del original: tope de lo que se puede devolver.
-    private readonly Dictionary<LineaVenta, decimal> _cantidadVendida = new Dictionary<LineaVenta, decimal>();
     private RegistroFacturacion? _registroVeriFactu;
 
     public FormRectificarTicket()
@@ -78,23 +75,15 @@ public class FormRectificarTicket : Form
 
         dgvLineas = EstiloHelper.RejillaConsulta();
         dgvLineas.Dock = DockStyle.Fill;
-        dgvLineas.ReadOnly = false;
         dgvLineas.AutoGenerateColumns = false;
-        dgvLineas.EditMode = DataGridViewEditMode.EditOnEnter;
         dgvLineas.Columns.Add(new DataGridViewTextBoxColumn { Name = "Codigo", HeaderText = "Código", DataPropertyName = "CodigoArticulo", Width = 100, ReadOnly = true });
         dgvLineas.Columns.Add(new DataGridViewTextBoxColumn { Name = "Descripcion", HeaderText = "Descripción", DataPropertyName = "DescripcionArticulo", AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill, ReadOnly = true });
-        dgvLineas.Columns.Add(new DataGridViewTextBoxColumn { Name = "Cantidad", HeaderText = "Cant. a devolver", DataPropertyName = "Cantidad", Width = 130, DefaultCellStyle = { Alignment = DataGridViewContentAlignment.MiddleCenter, BackColor = Color.FromArgb(255, 255, 220) } });
+        dgvLineas.Columns.Add(new DataGridViewTextBoxColumn { Name = "Cantidad", HeaderText = "Cant. a devolver", DataPropertyName = "Cantidad", Width = 130, DefaultCellStyle = { Alignment = DataGridViewContentAlignment.MiddleCenter } });
         dgvLineas.Columns.Add(new DataGridViewTextBoxColumn { Name = "Precio", HeaderText = "PVP", DataPropertyName = "PrecioConIva", Width = 90, ReadOnly = true, DefaultCellStyle = { Format = "N2", Alignment = DataGridViewContentAlignment.MiddleRight } });
         dgvLineas.Columns.Add(new DataGridViewTextBoxColumn { Name = "Importe", HeaderText = "Importe", DataPropertyName = "ImporteTotal", Width = 100, ReadOnly = true, DefaultCellStyle = { Format = "N2", Alignment = DataGridViewContentAlignment.MiddleRight } });
-        // Un valor no numérico en la cantidad se descarta en lugar de mostrar el diálogo de error.
-        dgvLineas.DataError += (s, e) => e.ThrowException = false;
-        dgvLineas.CellValueChanged += DgvLineas_CellValueChanged;
 
         var panelBotones = new Panel { Dock = DockStyle.Bottom, Height = 60, BackColor = Color.FromArgb(240, 240, 245), Padding = new Padding(15) };
-        btnQuitarLinea = EstiloHelper.Boton("🗑️ Quitar línea", EstiloHelper.Rojo, 15, 12, 140);
-        btnQuitarLinea.Click += BtnQuitarLinea_Click;
-        panelBotones.Controls.Add(btnQuitarLinea);
-        lblTotal = new Label { Text = "Total a devolver: 0,00 €", Location = new Point(175, 18), AutoSize = true, Font = new Font("Segoe UI", 12, FontStyle.Bold), ForeColor = Color.FromArgb(45, 52, 70) };
+        lblTotal = new Label { Text = "Total a devolver: 0,00 €", Location = new Point(15, 18), AutoSize = true, Font = new Font("Segoe UI", 12, FontStyle.Bold), ForeColor = Color.FromArgb(45, 52, 70) };
         panelBotones.Controls.Add(lblTotal);
         btnConfirmar = EstiloHelper.Boton("✅ Confirmar rectificación", EstiloHelper.Verde, 560, 12, 230);
         btnConfirmar.Click += BtnConfirmar_Click;
@@ -142,7 +131,6 @@ public class FormRectificarTicket : Form
     private void MostrarRectificativo(Venta? original, Venta? rectificativo)
     {
         _rectificativo = rectificativo;
-        _cantidadVendida.Clear();
         if (original == null || rectificativo == null)
         {
             lblOriginal.Text = "Seleccione el ticket a rectificar.";
@@ -151,25 +139,8 @@ public class FormRectificarTicket : Form
             return;
         }
 
-        // La copia conserva el orden de las líneas del original.
-        for (int i = 0; i < rectificativo.Lineas.Count; i++)
-            _cantidadVendida[rectificativo.Lineas[i]] = original.Lineas[i].Cantidad;
-
         lblOriginal.Text = $"Rectifica al ticket {original.NumeroTicket} del {original.Fecha:dd/MM/yyyy} · {original.ClienteNombre} · {original.Total:N2} €";
         dgvLineas.DataSource = new BindingList<LineaVenta>(rectificativo.Lineas);
-        ActualizarTotal();
-    }
-
-    /// <summary>
-    /// La cantidad editada se pasa a la línea a mano: el grid no siempre la escribe en el objeto.
-    /// </summary>
-    private void DgvLineas_CellValueChanged(object? sender, DataGridViewCellEventArgs e)
-    {
-        if (_rectificativo == null || e.RowIndex < 0 || e.RowIndex >= _rectificativo.Lineas.Count) return;
-        if (dgvLineas.Columns[e.ColumnIndex].Name != "Cantidad") return;
-        if (decimal.TryParse(dgvLineas.Rows[e.RowIndex].Cells[e.ColumnIndex].Value?.ToString(), out var cantidad))
-            _rectificativo.Lineas[e.RowIndex].Cantidad = cantidad;
-        dgvLineas.InvalidateRow(e.RowIndex);
         ActualizarTotal();
     }
 
@@ -178,36 +149,11 @@ public class FormRectificarTicket : Form
         lblTotal.Text = $"Total a devolver: {_rectificativo?.Total ?? 0:N2} €";
     }
 
-    private void BtnQuitarLinea_Click(object? sender, EventArgs e)
-    {
-        int fila = dgvLineas.CurrentRow?.Index ?? -1;
-        if (_rectificativo == null || fila < 0 || fila >= _rectificativo.Lineas.Count)
-        {
-            MessageBox.Show("Seleccione una línea para quitar.", "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Information);
-            return;
-        }
-        _rectificativo.Lineas.RemoveAt(fila);
-        dgvLineas.DataSource = new BindingList<LineaVenta>(_rectificativo.Lineas);
-        ActualizarTotal();
-    }
-
     private void BtnConfirmar_Click(object? sender, EventArgs e)
     {
         if (_rectificativo == null)
         {
             MessageBox.Show("Seleccione el ticket a rectificar.", "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            return;
-        }
-        if (_rectificativo.Lineas.Count == 0)
-        {
-            MessageBox.Show("El ticket rectificativo no tiene líneas.", "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            return;
-        }
-        var lineaInvalida = _rectificativo.Lineas.FirstOrDefault(l => l.Cantidad <= 0 || l.Cantidad > _cantidadVendida[l]);
-        if (lineaInvalida != null)
-        {
-            MessageBox.Show($"La cantidad a devolver de '{lineaInvalida.DescripcionArticulo}' debe ser mayor que 0 y no superar {_cantidadVendida[lineaInvalida]:N2}.",
-                "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
 
@@ -237,8 +183,9 @@ public class FormRectificarTicket : Form
 
     /// <summary>
     /// Guarda el ticket rectificativo (numerado R.., marca el original y devuelve el stock) y, con
-    /// VERI*FACTU activo, genera y guarda su registro (R5) antes de imprimir, como en una venta.
-    /// Devuelve false si no se pudo guardar.
+    /// VERI*FACTU activo, genera y guarda su registro (R5) antes de imprimir, como en una venta; en
+    /// modo VERI*FACTU lo envía a la AEAT en segundo plano, con los avisos sobre el formulario que
+    /// abrió este (este se cierra enseguida). Devuelve false si no se pudo guardar.
     /// </summary>
     public bool GuardarRectificativo()
     {
@@ -248,7 +195,8 @@ public class FormRectificarTicket : Form
 
         _registroVeriFactu = null;
         var registroRepo = new RegistroFacturacionRepository();
-        if (registroRepo.ObtenerConfiguracion()?.Activo == true)
+        var configuracion = registroRepo.ObtenerConfiguracion();
+        if (configuracion?.Activo == true)
         {
             try
             {
@@ -257,6 +205,11 @@ public class FormRectificarTicket : Form
                 // Insertar no escribe la referencia a la factura rectificada; Actualizar la completa.
                 registroRepo.Actualizar(registro);
                 _registroVeriFactu = registro;
+                if (configuracion.ModoVeriFactu)
+                {
+                    var avisos = Owner;
+                    _ = Task.Run(async () => await FormVentas.EnviarRegistroAEATAsync(registro, avisos));
+                }
             }
             catch (Exception ex)
             {

@@ -1162,7 +1162,7 @@ public class FormVentas : Form
                                     // the form resets right after, so sending never delays the
                                     // next sale. The record was inserted first, so a failed send
                                     // still leaves it stored for a later resend.
-                                    _ = Task.Run(async () => await EnviarRegistroAEATAsync(registroVeriFactu));
+                                    _ = Task.Run(async () => await EnviarRegistroAEATAsync(registroVeriFactu, this));
                                 }
                             }
                             catch (Exception exVerifactu)
@@ -1261,9 +1261,10 @@ public class FormVentas : Form
 
     /// <summary>
     /// Envía el registro VERI*FACTU a AEAT de forma asíncrona
-    /// Si falla, el registro queda en BD con estado Error para reenvío manual
+    /// Si falla, el registro queda en BD con estado Error para reenvío manual.
+    /// Los avisos se muestran sobre <paramref name="avisos"/>, un formulario que sigue abierto.
     /// </summary>
-    private async Task EnviarRegistroAEATAsync(RegistroFacturacion registro)
+    internal static async Task EnviarRegistroAEATAsync(RegistroFacturacion registro, Form avisos)
     {
         try
         {
@@ -1274,9 +1275,9 @@ public class FormVentas : Form
             if (!valido)
             {
                 // Certificado no configurado - notificar sin bloquear UI
-                this.BeginInvoke(new Action(() =>
+                avisos.BeginInvoke(new Action(() =>
                 {
-                    MessageBox.Show(this,
+                    MessageBox.Show(avisos,
                         $"⚠️ Envío automático desactivado:\n\n{mensajeValidacion}\n\nConfigure el certificado en Configuración VERI*FACTU.",
                         "Configuración Incompleta",
                         MessageBoxButtons.OK,
@@ -1291,7 +1292,7 @@ public class FormVentas : Form
             if (resultado.Exito)
             {
                 // Éxito: notificar con CSV en notificación no bloqueante
-                this.BeginInvoke(new Action(() =>
+                avisos.BeginInvoke(new Action(() =>
                 {
                     FormNotificacion.MostrarExito($"✅ Enviado a AEAT\nCSV: {resultado.CSV}", 2000);
                 }));
@@ -1299,9 +1300,9 @@ public class FormVentas : Form
             else
             {
                 // Error: mostrar diálogo SÍ bloqueante para asegurar visibilidad
-                this.BeginInvoke(new Action(() =>
+                avisos.BeginInvoke(new Action(() =>
                 {
-                    MessageBox.Show(this,
+                    MessageBox.Show(avisos,
                         $"⚠️ Error al enviar ticket a AEAT:\n\n" +
                         $"{resultado.MensajeError}\n\n" +
                         $"El registro se ha guardado y puede reenviarse desde la pantalla de Envío AEAT.",
@@ -1314,9 +1315,9 @@ public class FormVentas : Form
         catch (Exception ex)
         {
             // Excepción inesperada - notificar sin crashear
-            this.BeginInvoke(new Action(() =>
+            avisos.BeginInvoke(new Action(() =>
             {
-                MessageBox.Show(this,
+                MessageBox.Show(avisos,
                     $"⚠️ Error de conexión con AEAT:\n\n{ex.Message}\n\nEl registro se ha guardado y puede reenviarse manualmente.",
                     "Error de Conexión",
                     MessageBoxButtons.OK,

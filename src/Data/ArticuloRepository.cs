@@ -233,6 +233,11 @@ namespace POS_Sistema.Data
                     if (existente != null)
                     {
                         articulo.Id = existente.Id;
+                        // La fila importada no trae existencias ni mínimo: se conservan los guardados,
+                        // y también la familia cuando la fila no da ninguna.
+                        articulo.Existencias = existente.Existencias;
+                        articulo.StockMinimo = existente.StockMinimo;
+                        articulo.FamiliaId ??= existente.FamiliaId;
                         Actualizar(articulo);
                         actualizados++;
                     }

@@ -135,6 +135,27 @@ public class AEATEnvioServiceTests : BaseDatosTemporal
     }
 
     [Fact]
+    public void FormRectificarTicket_EnModoVeriFactu_EnviaElRegistroR5AlRectificar()
+    {
+        var venta = new VentaRepository().ObtenerPorId(RegistrarVenta().VentaId)!;
+        using var principal = new Form();
+        principal.Show();
+        using var form = new FormRectificarTicket();
+        form.Show(principal);
+        FormRectificarTicketTests.SeleccionarTicket(form, venta.NumeroTicket, out _);
+
+        Assert.True(form.GuardarRectificativo());
+        form.Close();
+
+        var rectificativo = new VentaRepository().ObtenerPorNumeroTicket("R" + venta.NumeroTicket)!;
+        var registro = new RegistroFacturacionRepository().ObtenerPorVenta(rectificativo.Id)!;
+        Assert.Equal((TipoFacturaVeriFactu.R5, "R01", "01000001"), (registro.TipoFactura, registro.SerieFactura, registro.NumSerieFacturaRectificada));
+        for (var limite = DateTime.Now.AddSeconds(30); !Leer(registro.Id).RemitidoAEAT && DateTime.Now < limite; Thread.Sleep(20))
+            Application.DoEvents();
+        Assert.True(Leer(registro.Id).RemitidoAEAT, Leer(registro.Id).MensajeError);
+    }
+
+    [Fact]
     public async Task EnviarRegistroAsync_ImporteAlteradoTrasLaHuella_RechazadoYPendienteConXmls()
     {
         var registro = RegistrarVenta();

@@ -20,10 +20,12 @@ public class FormCobroTests : BaseDatosTemporal
         var cafe = CrearArticulo("CAF", 1.20, 10, tipoIva: 2);
         var zumo = CrearArticulo("ZUM", 2.20, 10);
         var venta = VentaDe(new ClienteRepository().ObtenerClienteContado(), (cafe, 2), (zumo, 1));
+        venta.Fecha = DateTime.Now.AddHours(-3);
         using var form = new FormCobro(venta);
         form.Show();
 
         Buscar<TextBox>(form).Text = "20";
+        var antesDelCobro = DateTime.Now.AddSeconds(-1);
         Buscar<Button>(form, "Aceptar").PerformClick();
 
         Assert.Equal(DialogResult.OK, form.DialogResult);
@@ -32,6 +34,7 @@ public class FormCobroTests : BaseDatosTemporal
         Assert.False(form.GenerarFactura);
         var guardada = new VentaRepository().ObtenerPorNumeroTicket("01-000001")!;
         Assert.Equal(("Efectivo", 20m, 5.30m), (guardada.FormaPago, guardada.ImporteRecibido, guardada.Total));
+        Assert.True(guardada.Fecha >= antesDelCobro, $"venta fechada {guardada.Fecha:HH:mm:ss}, no al cobrar");
         Assert.Equal(8, new ArticuloRepository().ObtenerPorId(cafe.Id)!.Existencias);
     }
 

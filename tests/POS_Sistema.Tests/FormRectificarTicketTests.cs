@@ -1,15 +1,28 @@
 using POS_Sistema.Data;
 using POS_Sistema.Models;
-using POS_Sistema.Services;
 
 namespace POS_Sistema.Tests;
 
 public class FormRectificarTicketTests : BaseDatosTemporal
 {
-    [Fact]
-    public void Rectificacion_DevuelveLasLineasElegidasMarcaElOriginalYGuardaRegistroR5()
+    /// <summary>
+    /// Busca el ticket en el formulario, lo selecciona y devuelve la rejilla de líneas a devolver.
+    /// </summary>
+    internal static DataGridView SeleccionarTicket(FormRectificarTicket form, string numero, out Button buscar)
     {
-        new VeriFactuService().ActivarVeriFactu();
+        var grids = DialogosPrueba.Todos<DataGridView>(form).ToList();
+        var tickets = grids.First(g => g.Columns.Contains("Numero"));
+        DialogosPrueba.Todos<TextBox>(form).First().Text = numero;
+        buscar = DialogosPrueba.Boton(form, "Buscar");
+        buscar.PerformClick();
+        Assert.Equal(1, tickets.Rows.Count);
+        tickets.CurrentCell = tickets.Rows[0].Cells[0];
+        return grids.First(g => g.Columns.Contains("Cantidad"));
+    }
+
+    [Fact]
+    public void Rectificacion_DevuelveTodoElTicketYMarcaElOriginal()
+    {
         var a = CrearArticulo("A1", 10, 20);
         var b = CrearArticulo("B1", 5, 20);
         var repo = new VentaRepository();
@@ -18,33 +31,26 @@ public class FormRectificarTicketTests : BaseDatosTemporal
 
         using var form = new FormRectificarTicket();
         form.Show();
-        var grids = DialogosPrueba.Todos<DataGridView>(form).ToList();
-        var (tickets, lineas) = (grids.First(g => g.Columns.Contains("Numero")), grids.First(g => g.Columns.Contains("Cantidad")));
-        DialogosPrueba.Todos<TextBox>(form).First().Text = "000001";
-        var buscar = DialogosPrueba.Todos<Button>(form).First(c => c.Text.Contains("Buscar"));
-        buscar.PerformClick();
-        Assert.Equal(1, tickets.Rows.Count);
-        tickets.CurrentCell = tickets.Rows[0].Cells[0];
+        var lineas = SeleccionarTicket(form, "000001", out var buscar);
 
-        // Se devuelve 1 de las 3 unidades de A y se quita la línea de B.
+        // Todas las líneas, tal como se vendieron, sin nada que editar ni quitar.
         Assert.Equal(2, lineas.Rows.Count);
-        lineas.Rows[0].Cells["Cantidad"].Value = 1m;
-        lineas.CurrentCell = lineas.Rows[1].Cells["Codigo"];
-        DialogosPrueba.Todos<Button>(form).First(c => c.Text.Contains("Quitar")).PerformClick();
-        Assert.Contains(DialogosPrueba.Todos<Label>(form), l => l.Text == $"Total a devolver: {12.10m:N2} €");
+        Assert.True(lineas.ReadOnly);
+        Assert.DoesNotContain(DialogosPrueba.Todos<Button>(form), c => c.Text.Contains("Quitar"));
+        Assert.Contains(DialogosPrueba.Todos<Label>(form), l => l.Text == $"Total a devolver: {42.35m:N2} €");
         Assert.True(form.GuardarRectificativo());
 
         var original = repo.ObtenerPorNumeroTicket("01-000001")!;
         Assert.Equal((true, "R01-000001"), (original.Rectificado, original.RectificadoPor));
         var rectificativo = repo.ObtenerPorNumeroTicket("R01-000001")!;
-        Assert.Equal((12.10m, 1m), (rectificativo.Total, Assert.Single(rectificativo.Lineas).Cantidad));
-        Assert.Equal(20 - 3 - 1 + 1, new ArticuloRepository().ObtenerPorId(a.Id)!.Existencias);
-        Assert.Equal(19, new ArticuloRepository().ObtenerPorId(b.Id)!.Existencias);
-        var registro = new RegistroFacturacionRepository().ObtenerPorVenta(rectificativo.Id)!;
-        Assert.Equal((TipoFacturaVeriFactu.R5, "R01", "01000001"), (registro.TipoFactura, registro.SerieFactura, registro.NumSerieFacturaRectificada));
+        Assert.Equal(original.Total, rectificativo.Total);
+        Assert.Equal(new[] { 3m, 1m }, rectificativo.Lineas.Select(l => l.Cantidad));
+        Assert.Equal(20 - 1, new ArticuloRepository().ObtenerPorId(a.Id)!.Existencias);
+        Assert.Equal(20, new ArticuloRepository().ObtenerPorId(b.Id)!.Existencias);
+        Assert.Null(new RegistroFacturacionRepository().ObtenerPorVenta(rectificativo.Id));
 
         // Un ticket ya rectificado no vuelve a salir en la búsqueda.
         buscar.PerformClick();
-        Assert.Equal(0, tickets.Rows.Count);
+        Assert.Equal(0, DialogosPrueba.Todos<DataGridView>(form).First(g => g.Columns.Contains("Numero")).Rows.Count);
     }
 }

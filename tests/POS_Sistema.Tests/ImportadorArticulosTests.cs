@@ -74,6 +74,26 @@ public class ImportadorArticulosTests : BaseDatosTemporal
     }
 
     [Fact]
+    public void ImportarArticulos_SobreUnCodigoExistente_ConservaExistenciasMinimoYFamilia()
+    {
+        var familia = new Models.Familia { Codigo = "LAC", Nombre = "Lácteos" };
+        familia.Id = new FamiliaRepository().Insertar(familia);
+        var existente = CrearArticulo("MART01", 2, 10);
+        existente.StockMinimo = 3;
+        existente.FamiliaId = familia.Id;
+        new ArticuloRepository().Actualizar(existente);
+
+        var filas = new ImportadorArticulos().ImportarDesdeCSV(Fichero("precios.csv",
+            "CODIGO;DESCRIPCION;TIPO_IVA;PRECIO\nMART01;Martillo grande;3;2,75\n"), ';');
+        var resultado = new ArticuloRepository().ImportarArticulos(filas);
+
+        Assert.Equal((0, 1, 0), resultado);
+        var guardado = new ArticuloRepository().ObtenerPorCodigo("MART01")!;
+        Assert.Equal(("Martillo grande", 2.75), (guardado.Descripcion, guardado.Precio));
+        Assert.Equal((10d, 3d, (int?)familia.Id), (guardado.Existencias, guardado.StockMinimo, guardado.FamiliaId));
+    }
+
+    [Fact]
     public void ImportarDesdeExcel_LeeLaPrimeraHojaYSeGuardaConImportarArticulos()
     {
         // Un .xlsx mínimo: libro con una hoja de celdas numéricas y de texto en línea.
