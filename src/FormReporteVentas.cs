@@ -1,6 +1,7 @@
 using POS_Sistema.Data;
 using POS_Sistema.Helpers;
 using POS_Sistema.Models;
+using POS_Sistema.Services;
 using System.Threading.Tasks;
 
 namespace POS_Sistema
@@ -283,6 +284,7 @@ namespace POS_Sistema
                 printDoc.PrinterSettings.PrinterName = _empresa.ImpresoraInformes;
             }
 
+            ImpresionMono.AjustarUnidades(printDoc);
             printDoc.PrintPage += PrintDocument_PrintPage;
 
             // Print runs on a worker thread so the dialog stays responsive. Errors are sent back

@@ -226,6 +226,54 @@ namespace POS_Sistema.Data
             }
         }
 
+        /// <summary>
+        /// Actualiza una entrada pendiente: su cabecera y sus líneas, que se sustituyen por las
+        /// dadas, en una sola transacción.
+        /// </summary>
+        public void Actualizar(EntradaMercancia entrada)
+        {
+            using var connection = new SqliteConnection(DatabaseConfig.ConnectionString);
+            connection.Open();
+
+            using var transaction = connection.BeginTransaction();
+
+            try
+            {
+                using var command = new SqliteCommand(@"
+                    UPDATE EntradasMercancia SET
+                        Fecha = @Fecha, ProveedorId = @ProveedorId, ProveedorNombre = @ProveedorNombre,
+                        NumeroAlbaran = @NumeroAlbaran, BaseImponible = @BaseImponible, TotalIva = @TotalIva,
+                        Total = @Total, Observaciones = @Observaciones, FechaModificacion = @FechaModificacion
+                    WHERE Id = @Id;
+                    DELETE FROM LineasEntradaMercancia WHERE EntradaId = @Id;", connection, transaction);
+
+                command.Parameters.AddWithValue("@Id", entrada.Id);
+                command.Parameters.AddWithValue("@Fecha", entrada.Fecha.ToString("yyyy-MM-dd"));
+                command.Parameters.AddWithValue("@ProveedorId", entrada.ProveedorId);
+                command.Parameters.AddWithValue("@ProveedorNombre", entrada.ProveedorNombre);
+                command.Parameters.AddWithValue("@NumeroAlbaran", entrada.NumeroAlbaran);
+                command.Parameters.AddWithValue("@BaseImponible", (double)entrada.BaseImponible);
+                command.Parameters.AddWithValue("@TotalIva", (double)entrada.TotalIva);
+                command.Parameters.AddWithValue("@Total", (double)entrada.Total);
+                command.Parameters.AddWithValue("@Observaciones", entrada.Observaciones);
+                command.Parameters.AddWithValue("@FechaModificacion", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                command.ExecuteNonQuery();
+
+                foreach (var linea in entrada.Lineas)
+                {
+                    linea.EntradaId = entrada.Id;
+                    InsertarLinea(connection, transaction, linea);
+                }
+
+                transaction.Commit();
+            }
+            catch
+            {
+                transaction.Rollback();
+                throw;
+            }
+        }
+
         private void InsertarLinea(SqliteConnection connection, SqliteTransaction transaction, LineaEntradaMercancia linea)
         {
             using var command = new SqliteCommand(@"

@@ -586,12 +586,22 @@ namespace POS_Sistema.Forms
 
             try
             {
-                int id = _entradaRepository.Insertar(entrada);
+                int id;
+                if (_esNueva)
+                {
+                    id = _entradaRepository.Insertar(entrada);
+                }
+                else
+                {
+                    // Una entrada pendiente que se edita se guarda sobre sí misma.
+                    id = entrada.Id = _entrada!.Id;
+                    _entradaRepository.Actualizar(entrada);
+                }
                 
                 // Si está marcado el checkbox, confirmar automáticamente
                 if (chkConfirmarAuto != null && chkConfirmarAuto.Checked)
                 {
-                    // Confirmation runs after the insert. If it throws, the inserted entry remains
+                    // Confirmation runs after the save. If it throws, the saved entry remains
                     // Pendiente, the error is shown and the form stays open.
                     _entradaRepository.ConfirmarEntrada(id);
                     MessageBox.Show("Entrada guardada y confirmada. Stock actualizado.", "Éxito", MessageBoxButtons.OK, MessageBoxIcon.Information);

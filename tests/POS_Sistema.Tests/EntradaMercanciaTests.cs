@@ -35,6 +35,40 @@ public class EntradaMercanciaTests : BaseDatosTemporal
     }
 
     [Fact]
+    public void Detalle_EditarUnaPendienteLaGuardaSobreSiMismaConLasLineasNuevas()
+    {
+        var a = CrearArticulo("A1", 2, 5);
+        var b = CrearArticulo("B1", 3, 5);
+        var repo = new EntradaMercanciaRepository();
+        int id = repo.Insertar(new EntradaMercancia
+        {
+            NumeroEntrada = repo.GenerarNumeroEntrada(),
+            ProveedorId = CrearProveedor(),
+            ProveedorNombre = "Distribuciones Norte",
+            Lineas = { new LineaEntradaMercancia { ArticuloId = a.Id, CodigoArticulo = "A1", Descripcion = a.Descripcion, Cantidad = 3 } }
+        });
+
+        using var form = new FormEntradaMercanciaDetalle(repo.ObtenerPorId(id));
+        form.Show();
+        Assert.Equal("Editar Entrada de Mercancía", form.Text);
+        var grid = Todos<DataGridView>(form).Single();
+        grid.Rows[0].Cells["Cantidad"].Value = 4;
+        var fila = grid.Rows[grid.Rows.Add()];
+        fila.Cells["ArticuloId"].Value = b.Id;
+        fila.Cells["Codigo"].Value = b.Codigo;
+        fila.Cells["Descripcion"].Value = b.Descripcion;
+        fila.Cells["Cantidad"].Value = 2;
+
+        var mensajes = ContestandoMensajes(() => Boton(form, "Guardar").PerformClick());
+
+        Assert.Equal(new[] { "Éxito" }, mensajes);
+        var entrada = repo.ObtenerPorId(Assert.Single(repo.ObtenerTodas()).Id);
+        Assert.Equal((id, EstadoEntrada.Confirmada), (entrada.Id, entrada.Estado));
+        Assert.Equal(new[] { ("A1", 4m), ("B1", 2m) }, entrada.Lineas.Select(l => (l.CodigoArticulo, l.Cantidad)));
+        Assert.Equal((9d, 7d), (new ArticuloRepository().ObtenerPorId(a.Id)!.Existencias, new ArticuloRepository().ObtenerPorId(b.Id)!.Existencias));
+    }
+
+    [Fact]
     public void Confirmar_SubeElStockUnaSolaVezYAnularLoDevuelve()
     {
         var articulo = CrearArticulo("A1", 2, 5);
