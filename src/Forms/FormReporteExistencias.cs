@@ -1,8 +1,10 @@
 using System.Data;
 using System.Drawing;
+using System.Drawing.Printing;
 using System.Windows.Forms;
 using POS_Sistema.Models;
 using POS_Sistema.Data;
+using POS_Sistema.Services;
 
 namespace POS_Sistema.Forms
 {
@@ -20,6 +22,16 @@ namespace POS_Sistema.Forms
 
         private readonly ArticuloRepository _repository;
         private List<Articulo> _articulos = new();
+        private Empresa? _empresa;
+        // Columnas del informe impreso: nombre de la columna de la rejilla, título y posición.
+        private static readonly (string Nombre, string Titulo, float X)[] ColumnasInforme =
+        {
+            ("Codigo", "Código", 0), ("Descripcion", "Descripción", 80), ("Existencias", "Existencias", 330),
+            ("StockMinimo", "Stock Mín.", 410), ("Estado", "Estado", 480), ("Precio", "Precio", 560), ("ValorStock", "Valor Stock", 640)
+        };
+        private List<string[]> _imprimirFilas = new();
+        private string _imprimirTotales = "";
+        private int _indiceImpresion;
 
         public FormReporteExistencias()
         {
@@ -418,10 +430,104 @@ namespace POS_Sistema.Forms
             }
         }
 
+        /// <summary>
+        /// Imprime las filas que muestra la rejilla, con su búsqueda y filtros, y los totales de
+        /// arriba, en la impresora de informes de la empresa (o la predeterminada), como el informe
+        /// de ventas.
+        /// </summary>
         private void BtnImprimir_Click(object? sender, EventArgs e)
         {
-            MessageBox.Show("Funcionalidad de impresión en desarrollo.", "Información",
-                MessageBoxButtons.OK, MessageBoxIcon.Information);
+            if (dgvExistencias.Rows.Count == 0)
+            {
+                MessageBox.Show("No hay datos para imprimir.", "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+
+            _empresa = new EmpresaRepository().Obtener();
+            // Se copian ahora, para que un filtro cambiado durante la impresión no altere las páginas.
+            _imprimirFilas = dgvExistencias.Rows.Cast<DataGridViewRow>()
+                .Select(r => ColumnasInforme.Select(c => r.Cells[c.Nombre].Value?.ToString() ?? "").ToArray()).ToList();
+            _imprimirTotales = $"{lblTotalArticulos.Text}   ·   {lblValorInventario.Text}";
+            _indiceImpresion = 0;
+
+            var printDoc = new PrintDocument();
+            if (!string.IsNullOrEmpty(_empresa?.ImpresoraInformes))
+            {
+                printDoc.PrinterSettings.PrinterName = _empresa.ImpresoraInformes;
+            }
+            ImpresionMono.AjustarUnidades(printDoc);
+            printDoc.PrintPage += PrintDocument_PrintPage;
+
+            Task.Run(() =>
+            {
+                try
+                {
+                    printDoc.Print();
+                }
+                catch (Exception ex)
+                {
+                    this.BeginInvoke(() =>
+                    {
+                        MessageBox.Show($"Error al imprimir: {ex.Message}", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    });
+                }
+            });
+        }
+
+        private void PrintDocument_PrintPage(object? sender, PrintPageEventArgs e)
+        {
+            if (e.Graphics == null) return;
+
+            var g = e.Graphics;
+            var fontTitulo = new Font("Segoe UI", 14, FontStyle.Bold);
+            var fontInfo = new Font("Segoe UI", 8);
+            var fontNegrita = new Font("Segoe UI", 8, FontStyle.Bold);
+            float x = 50, yPos = 50, pageWidth = e.PageBounds.Width - 100;
+
+            // Solo la primera página lleva la empresa, el título y la fecha.
+            if (_indiceImpresion == 0)
+            {
+                g.DrawString(_empresa?.Nombre ?? "MI EMPRESA", fontTitulo, Brushes.Black, x, yPos);
+                yPos += 30;
+                g.DrawString("INFORME DE EXISTENCIAS", fontNegrita, Brushes.Black, x, yPos);
+                yPos += 20;
+                g.DrawString($"Fecha: {DateTime.Now:dd/MM/yyyy HH:mm}", fontInfo, Brushes.Black, x, yPos);
+                yPos += 30;
+            }
+
+            foreach (var columna in ColumnasInforme)
+                g.DrawString(columna.Titulo, fontNegrita, Brushes.Black, x + columna.X, yPos);
+            g.DrawLine(Pens.Black, x, yPos + 17, x + pageWidth, yPos + 17);
+            yPos += 25;
+
+            while (_indiceImpresion < _imprimirFilas.Count)
+            {
+                var fila = _imprimirFilas[_indiceImpresion++];
+                for (int i = 0; i < fila.Length; i++)
+                {
+                    string texto = ColumnasInforme[i].Nombre switch
+                    {
+                        "Descripcion" when fila[i].Length > 40 => fila[i].Substring(0, 40),
+                        // El estado se imprime sin su icono ("⚠️ Bajo" → "Bajo").
+                        "Estado" => fila[i].Substring(fila[i].IndexOf(' ') + 1),
+                        _ => fila[i]
+                    };
+                    g.DrawString(texto, fontInfo, Brushes.Black, x + ColumnasInforme[i].X, yPos);
+                }
+                yPos += 18;
+
+                if (yPos > e.PageBounds.Height - 100 && _indiceImpresion < _imprimirFilas.Count)
+                {
+                    e.HasMorePages = true;
+                    return;
+                }
+            }
+
+            yPos += 10;
+            g.DrawLine(Pens.Black, x, yPos, x + pageWidth, yPos);
+            yPos += 10;
+            g.DrawString(_imprimirTotales, fontNegrita, Brushes.Black, x, yPos);
+            e.HasMorePages = false;
         }
     }
 }

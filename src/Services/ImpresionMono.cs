@@ -20,6 +20,8 @@ internal static class ImpresionMono
         documento.PrintPage += (s, e) =>
         {
             e.Graphics.PageUnit = GraphicsUnit.Point;
+            // Mono reutiliza el Graphics en cada página: sin reiniciarla la escala se acumularía.
+            e.Graphics.ResetTransform();
             e.Graphics.ScaleTransform(0.72f, 0.72f);
         };
     }
