@@ -186,20 +186,8 @@ namespace POS_Sistema.Data
                     );
                     SELECT last_insert_rowid();", connection, transaction);
 
-                command.Parameters.AddWithValue("@NumeroEntrada", entrada.NumeroEntrada);
-                // Fecha is stored as a date only; the creation and modification stamps below keep
-                // the time of day.
-                command.Parameters.AddWithValue("@Fecha", entrada.Fecha.ToString("yyyy-MM-dd"));
-                command.Parameters.AddWithValue("@ProveedorId", entrada.ProveedorId);
-                command.Parameters.AddWithValue("@ProveedorNombre", entrada.ProveedorNombre);
-                command.Parameters.AddWithValue("@NumeroAlbaran", entrada.NumeroAlbaran);
-                command.Parameters.AddWithValue("@BaseImponible", (double)entrada.BaseImponible);
-                command.Parameters.AddWithValue("@TotalIva", (double)entrada.TotalIva);
-                command.Parameters.AddWithValue("@Total", (double)entrada.Total);
-                command.Parameters.AddWithValue("@Estado", (int)entrada.Estado);
-                command.Parameters.AddWithValue("@Observaciones", entrada.Observaciones);
+                AgregarParametrosCabecera(command, entrada);
                 command.Parameters.AddWithValue("@FechaCreacion", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
-                command.Parameters.AddWithValue("@FechaModificacion", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
 
                 // The insert and last_insert_rowid() run as one command in the same transaction,
                 // so the scalar is the Id of the row just created. That Id is written back to the
@@ -241,22 +229,15 @@ namespace POS_Sistema.Data
             {
                 using var command = new SqliteCommand(@"
                     UPDATE EntradasMercancia SET
-                        Fecha = @Fecha, ProveedorId = @ProveedorId, ProveedorNombre = @ProveedorNombre,
-                        NumeroAlbaran = @NumeroAlbaran, BaseImponible = @BaseImponible, TotalIva = @TotalIva,
-                        Total = @Total, Observaciones = @Observaciones, FechaModificacion = @FechaModificacion
+                        NumeroEntrada = @NumeroEntrada, Fecha = @Fecha, ProveedorId = @ProveedorId,
+                        ProveedorNombre = @ProveedorNombre, NumeroAlbaran = @NumeroAlbaran,
+                        BaseImponible = @BaseImponible, TotalIva = @TotalIva, Total = @Total, Estado = @Estado,
+                        Observaciones = @Observaciones, FechaModificacion = @FechaModificacion
                     WHERE Id = @Id;
                     DELETE FROM LineasEntradaMercancia WHERE EntradaId = @Id;", connection, transaction);
 
                 command.Parameters.AddWithValue("@Id", entrada.Id);
-                command.Parameters.AddWithValue("@Fecha", entrada.Fecha.ToString("yyyy-MM-dd"));
-                command.Parameters.AddWithValue("@ProveedorId", entrada.ProveedorId);
-                command.Parameters.AddWithValue("@ProveedorNombre", entrada.ProveedorNombre);
-                command.Parameters.AddWithValue("@NumeroAlbaran", entrada.NumeroAlbaran);
-                command.Parameters.AddWithValue("@BaseImponible", (double)entrada.BaseImponible);
-                command.Parameters.AddWithValue("@TotalIva", (double)entrada.TotalIva);
-                command.Parameters.AddWithValue("@Total", (double)entrada.Total);
-                command.Parameters.AddWithValue("@Observaciones", entrada.Observaciones);
-                command.Parameters.AddWithValue("@FechaModificacion", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                AgregarParametrosCabecera(command, entrada);
                 command.ExecuteNonQuery();
 
                 foreach (var linea in entrada.Lineas)
@@ -272,6 +253,26 @@ namespace POS_Sistema.Data
                 transaction.Rollback();
                 throw;
             }
+        }
+
+        /// <summary>
+        /// Valores de la cabecera, los mismos al insertar y al actualizar.
+        /// </summary>
+        private static void AgregarParametrosCabecera(SqliteCommand command, EntradaMercancia entrada)
+        {
+            command.Parameters.AddWithValue("@NumeroEntrada", entrada.NumeroEntrada);
+            // Fecha is stored as a date only; the creation and modification stamps keep the time
+            // of day.
+            command.Parameters.AddWithValue("@Fecha", entrada.Fecha.ToString("yyyy-MM-dd"));
+            command.Parameters.AddWithValue("@ProveedorId", entrada.ProveedorId);
+            command.Parameters.AddWithValue("@ProveedorNombre", entrada.ProveedorNombre);
+            command.Parameters.AddWithValue("@NumeroAlbaran", entrada.NumeroAlbaran);
+            command.Parameters.AddWithValue("@BaseImponible", (double)entrada.BaseImponible);
+            command.Parameters.AddWithValue("@TotalIva", (double)entrada.TotalIva);
+            command.Parameters.AddWithValue("@Total", (double)entrada.Total);
+            command.Parameters.AddWithValue("@Estado", (int)entrada.Estado);
+            command.Parameters.AddWithValue("@Observaciones", entrada.Observaciones);
+            command.Parameters.AddWithValue("@FechaModificacion", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
         }
 
         private void InsertarLinea(SqliteConnection connection, SqliteTransaction transaction, LineaEntradaMercancia linea)
