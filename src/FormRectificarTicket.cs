@@ -190,6 +190,8 @@ public class FormRectificarTicket : Form
     public bool GuardarRectificativo()
     {
         if (_rectificativo == null) return false;
+        // Fechado al guardarse, no al elegir el ticket.
+        _rectificativo.Fecha = DateTime.Now;
         if (_ventaRepository.Guardar(_rectificativo, new EmpresaRepository().ObtenerNumeroTerminal()) == -1)
             return false;
 
