@@ -204,8 +204,6 @@ public class FormRectificarTicket : Form
             {
                 var registro = new VeriFactuService().GenerarRegistroAlta(_rectificativo);
                 registroRepo.Insertar(registro);
-                // Insertar no escribe la referencia a la factura rectificada; Actualizar la completa.
-                registroRepo.Actualizar(registro);
                 _registroVeriFactu = registro;
                 if (configuracion.ModoVeriFactu)
                 {

@@ -33,6 +33,8 @@ namespace POS_Sistema
         private DateTime _imprimirHasta;
         private List<Venta> _imprimirResultados = new List<Venta>();
         private (decimal TotalVentas, decimal TotalRectificativos, int CantidadVentas, int CantidadRectificativos) _imprimirResumen;
+        private readonly Font _fuenteRectificativo = new Font("Segoe UI", 9, FontStyle.Bold);
+        private readonly Font _fuenteRectificado = new Font("Segoe UI", 9, FontStyle.Strikeout);
 
         public FormReporteVentas()
         {
@@ -224,13 +226,13 @@ namespace POS_Sistema
                 {
                     e.Value = "RECTIFICATIVO";
                     e.CellStyle.ForeColor = Color.FromArgb(192, 57, 43);
-                    e.CellStyle.Font = new Font("Segoe UI", 9, FontStyle.Bold);
+                    e.CellStyle.Font = _fuenteRectificativo;
                 }
                 else if (venta.Rectificado)
                 {
                     e.Value = "RECTIFICADO";
                     e.CellStyle.ForeColor = Color.Gray;
-                    e.CellStyle.Font = new Font("Segoe UI", 9, FontStyle.Strikeout);
+                    e.CellStyle.Font = _fuenteRectificado;
                 }
                 else
                 {
@@ -288,7 +290,9 @@ namespace POS_Sistema
             printDoc.PrintPage += PrintDocument_PrintPage;
 
             // Print runs on a worker thread so the dialog stays responsive. Errors are sent back
-            // with BeginInvoke because a MessageBox must be shown from the UI thread.
+            // with BeginInvoke because a MessageBox must be shown from the UI thread. The button
+            // stays off until the job ends, as both jobs would share the page and row counters.
+            btnImprimir.Enabled = false;
             Task.Run(() =>
             {
                 try
@@ -302,6 +306,11 @@ namespace POS_Sistema
                         MessageBox.Show($"Error al imprimir: {ex.Message}", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     });
                 }
+                finally
+                {
+                    printDoc.Dispose();
+                    this.BeginInvoke(() => btnImprimir.Enabled = true);
+                }
             });
         }
 
@@ -310,10 +319,10 @@ namespace POS_Sistema
             if (e.Graphics == null) return;
 
             var g = e.Graphics;
-            var fontTitulo = new Font("Segoe UI", 14, FontStyle.Bold);
-            var fontInfo = new Font("Segoe UI", 9);
-            var fontNegrita = new Font("Segoe UI", 9, FontStyle.Bold);
-            var fontPequeña = new Font("Segoe UI", 8);
+            using var fontTitulo = new Font("Segoe UI", 14, FontStyle.Bold);
+            using var fontInfo = new Font("Segoe UI", 9);
+            using var fontNegrita = new Font("Segoe UI", 9, FontStyle.Bold);
+            using var fontPequeña = new Font("Segoe UI", 8);
 
             // Page coordinates are in printer units with a fixed 50-unit left and top margin;
             // pageWidth leaves 50 on each side so the rule lines end at the right margin.

@@ -270,6 +270,7 @@ public class FormVentas : Form
 
         // Bad typed values in the grid are swallowed instead of raising the default error dialog.
         dgvTicket.DataError += (s, e) => e.ThrowException = false;
+        dgvTicket.CellValueChanged += DgvTicket_CellValueChanged;
 
         // Columnas del ticket
         dgvTicket.Columns.Add(new DataGridViewTextBoxColumn
@@ -1036,7 +1037,7 @@ public class FormVentas : Form
             {
                 if (decimal.TryParse(valorActual?.ToString(), out decimal precio))
                 {
-                    linea.PrecioUnitario = precio >= 0 ? precio : 0;
+                    linea.PrecioConIva = precio >= 0 ? precio : 0;
                 }
             }
 
@@ -1161,8 +1162,10 @@ public class FormVentas : Form
                                     // Fire-and-forget on a pool thread: the sale is finished and
                                     // the form resets right after, so sending never delays the
                                     // next sale. The record was inserted first, so a failed send
-                                    // still leaves it stored for a later resend.
-                                    _ = Task.Run(async () => await EnviarRegistroAEATAsync(registroVeriFactu, this));
+                                    // still leaves it stored for a later resend. The notices go to
+                                    // the window that opened the till, which stays open if the
+                                    // till is closed before the answer arrives.
+                                    _ = Task.Run(async () => await EnviarRegistroAEATAsync(registroVeriFactu, Owner ?? this));
                                 }
                             }
                             catch (Exception exVerifactu)
@@ -1232,8 +1235,8 @@ public class FormVentas : Form
 
     private void FormVentas_KeyDown(object sender, KeyEventArgs e)
     {
-        // KeyPreview routes these keys here first. Delete therefore removes a line even while the
-        // grid has focus, and Escape cancels the sale.
+        // KeyPreview routes these keys here first. Delete therefore removes a line while the grid
+        // has focus, unless a price cell is being edited, and Escape cancels the sale.
         switch (e.KeyCode)
         {
             case Keys.F2:
@@ -1248,7 +1251,7 @@ public class FormVentas : Form
                 BtnCancelar_Click(sender, e);
                 e.Handled = true;
                 break;
-            case Keys.Delete:
+            case Keys.Delete when !dgvTicket.IsCurrentCellInEditMode:
                 BtnEliminarLinea_Click(sender, e);
                 e.Handled = true;
                 break;

@@ -118,7 +118,8 @@ namespace POS_Sistema.Data
             }
             catch
             {
-                // Si hay error (tabla no existe, etc.), retornar lista vacía
+                // La tabla que aún no existe ya se trata arriba; cualquier otro error llega al llamador.
+                throw;
             }
 
             return ajustes;

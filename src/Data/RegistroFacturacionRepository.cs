@@ -23,7 +23,8 @@ namespace POS_Sistema.Data
             using var command = new SqliteCommand(@"
             INSERT INTO RegistrosFacturacion (
                 VentaId, NifEmisor, NombreEmisor, SerieFactura, NumeroFactura,
-                FechaExpedicion, TipoFactura, CodigoImpuesto, ClaveRegimenIva,
+                FechaExpedicion, TipoFactura, TipoRectificativa, NifFacturaRectificada,
+                NumSerieFacturaRectificada, FechaFacturaRectificada, CodigoImpuesto, ClaveRegimenIva,
                 TipoImpositivo, BaseImponible, CuotaRepercutida, CuotaTotal, ImporteTotal,
                 NifDestinatario, NombreDestinatario, FechaHoraGeneracion, HusoHorario,
                 Huella, HuellaAnterior, EsPrimerRegistro, NifEmisorAnterior,
@@ -33,7 +34,8 @@ namespace POS_Sistema.Data
                 DesgloseIvaJson
             ) VALUES (
                 @VentaId, @NifEmisor, @NombreEmisor, @SerieFactura, @NumeroFactura,
-                @FechaExpedicion, @TipoFactura, @CodigoImpuesto, @ClaveRegimenIva,
+                @FechaExpedicion, @TipoFactura, @TipoRectificativa, @NifFacturaRectificada,
+                @NumSerieFacturaRectificada, @FechaFacturaRectificada, @CodigoImpuesto, @ClaveRegimenIva,
                 @TipoImpositivo, @BaseImponible, @CuotaRepercutida, @CuotaTotal, @ImporteTotal,
                 @NifDestinatario, @NombreDestinatario, @FechaHoraGeneracion, @HusoHorario,
                 @Huella, @HuellaAnterior, @EsPrimerRegistro, @NifEmisorAnterior,
@@ -53,6 +55,10 @@ namespace POS_Sistema.Data
             // date order, which the range query in ObtenerPorFechas relies on.
             command.Parameters.AddWithValue("@FechaExpedicion", registro.FechaExpedicion.ToString("yyyy-MM-dd"));
             command.Parameters.AddWithValue("@TipoFactura", registro.TipoFactura.ToString());
+            command.Parameters.AddWithValue("@TipoRectificativa", registro.TipoRectificativa ?? (object)DBNull.Value);
+            command.Parameters.AddWithValue("@NifFacturaRectificada", registro.NifFacturaRectificada ?? (object)DBNull.Value);
+            command.Parameters.AddWithValue("@NumSerieFacturaRectificada", registro.NumSerieFacturaRectificada ?? (object)DBNull.Value);
+            command.Parameters.AddWithValue("@FechaFacturaRectificada", registro.FechaFacturaRectificada?.ToString("yyyy-MM-dd") ?? (object)DBNull.Value);
             command.Parameters.AddWithValue("@CodigoImpuesto", registro.CodigoImpuesto);
             command.Parameters.AddWithValue("@ClaveRegimenIva", registro.ClaveRegimenIva);
             command.Parameters.AddWithValue("@TipoImpositivo", registro.TipoImpositivo);

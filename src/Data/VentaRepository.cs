@@ -110,6 +110,11 @@ public class VentaRepository
             {
                 venta.NumeroTicket = GenerarNumeroTicket(numeroTerminal);
             }
+            // Una factura toma el siguiente número de la serie de facturas.
+            if (venta.EsFactura && string.IsNullOrEmpty(venta.NumeroFactura))
+            {
+                venta.NumeroFactura = GenerarNumeroFactura();
+            }
 
             // Insertar el encabezado de la venta
             var queryVenta = @"
@@ -120,7 +125,7 @@ public class VentaRepository
                     FormaPago, ImporteRecibido, Cambio,
                     EsRectificativo, TicketOriginalId, NumeroTicketOriginal,
                     Rectificado, RectificadoPor,
-                    EsFactura
+                    EsFactura, NumeroFactura
                 ) VALUES (
                     @numeroTicket, @terminal, @fecha,
                     @clienteId, @clienteNombre, @clienteNIF,
@@ -128,7 +133,7 @@ public class VentaRepository
                     @formaPago, @importeRecibido, @cambio,
                     @esRectificativo, @ticketOriginalId, @numeroTicketOriginal,
                     0, NULL,
-                    @esFactura
+                    @esFactura, @numeroFactura
                 );
                 SELECT last_insert_rowid();";
 
@@ -152,6 +157,7 @@ public class VentaRepository
             commandVenta.Parameters.AddWithValue("@ticketOriginalId", venta.TicketOriginalId ?? (object)DBNull.Value);
             commandVenta.Parameters.AddWithValue("@numeroTicketOriginal", venta.NumeroTicketOriginal ?? (object)DBNull.Value);
             commandVenta.Parameters.AddWithValue("@esFactura", venta.EsFactura ? 1 : 0);
+            commandVenta.Parameters.AddWithValue("@numeroFactura", venta.NumeroFactura ?? (object)DBNull.Value);
 
             // last_insert_rowid() is run in the same command, so it returns this header's id
             // before any line is inserted.

@@ -303,10 +303,9 @@ public class FormAjusteInventario : Form
         lblDescripcion.Text = _articuloSeleccionado.Descripcion;
         lblStockActual.Text = $"{_articuloSeleccionado.Existencias:N2} unidades";
         // This assignment raises ValueChanged while _articuloSeleccionado is already set, so the
-        // difference handler runs and computes 0. The lines after it then overwrite the label with
-        // a plain "0" in black. A stock outside the 0–99999 range throws here, and the caller's
-        // empty catch swallows it, leaving the panel half filled.
-        nudNuevaCantidad.Value = (decimal)_articuloSeleccionado.Existencias;
+        // difference handler runs. The lines after it then overwrite the label with a plain "0"
+        // in black. A stock outside the 0–99999 range starts the count at the nearest limit.
+        nudNuevaCantidad.Value = Math.Min(nudNuevaCantidad.Maximum, Math.Max(nudNuevaCantidad.Minimum, (decimal)_articuloSeleccionado.Existencias));
         lblDiferencia.Text = "0";
         lblDiferencia.ForeColor = Color.Black;
         txtMotivo.Text = "";

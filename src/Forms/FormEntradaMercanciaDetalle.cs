@@ -372,7 +372,7 @@ namespace POS_Sistema.Forms
                     
                     // Si no hay cantidad, poner 1 por defecto
                     if (row.Cells["Cantidad"].Value == null || 
-                        !int.TryParse(row.Cells["Cantidad"].Value.ToString(), out int cant) || 
+                        !decimal.TryParse(row.Cells["Cantidad"].Value.ToString(), out decimal cant) || 
                         cant == 0)
                     {
                         row.Cells["Cantidad"].Value = 1;
@@ -416,6 +416,11 @@ namespace POS_Sistema.Forms
                         row.Cells["Descripcion"].Value = articulo.Descripcion;
                         row.Cells["PrecioUnitario"].Value = articulo.Precio;
                         row.Cells["TipoIva"].Value = ObtenerTextoIva(articulo.TipoIva);
+                    }
+                    else
+                    {
+                        // Un código sin artículo no conserva el artículo anterior de la fila.
+                        row.Cells["ArticuloId"].Value = null;
                     }
                 }
             }

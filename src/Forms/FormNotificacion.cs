@@ -76,6 +76,11 @@ namespace POS_Sistema.Forms
             };
             panel.Controls.Add(_lblMensaje);
 
+            // The panel and its labels cover the whole form, so their clicks close it too.
+            panel.Click += (s, e) => OnClick(e);
+            _lblIcono.Click += (s, e) => OnClick(e);
+            _lblMensaje.Click += (s, e) => OnClick(e);
+
             // Timer para el efecto fade-out
             _timer = new System.Windows.Forms.Timer
             {
@@ -133,6 +138,8 @@ namespace POS_Sistema.Forms
             base.OnClick(e);
             _timer.Stop();
             Close();
+            // As in Timer_Tick, Mono may ignore Close while the till is modal.
+            if (!IsDisposed) Dispose();
         }
 
         private static Color ObtenerColorFondo(TipoNotificacion tipo)

@@ -104,12 +104,12 @@ namespace POS_Sistema.Services
 
             // Unlike ImprimirFactura, no printer name is set here, so the preview lays out against
             // the default printer's settings.
-            var printDoc = new PrintDocument();
+            using var printDoc = new PrintDocument();
             printDoc.DefaultPageSettings.PaperSize = new PaperSize("A4", 827, 1169);
             printDoc.DefaultPageSettings.Margins = new Margins(50, 50, 50, 50);
             printDoc.PrintPage += PrintDocument_PrintPage;
 
-            var preview = new PrintPreviewDialog
+            using var preview = new PrintPreviewDialog
             {
                 Document = printDoc,
                 WindowState = FormWindowState.Maximized

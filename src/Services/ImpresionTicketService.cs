@@ -16,8 +16,8 @@ namespace POS_Sistema.Services
         private Empresa _empresa;
         private decimal _cambio;
         /// <summary>
-        /// This is set only by ImprimirTicketConVeriFactu and never cleared. A later plain
-        /// ImprimirTicket on the same instance still prints the previous record's QR.
+        /// Set by every ImprimirTicket call: a plain ticket leaves it null, so it never prints the
+        /// QR of an earlier ticket from the same instance.
         /// </summary>
         private RegistroFacturacion? _registroVeriFactu;
         private readonly Font _fuenteNormal;
@@ -33,10 +33,11 @@ namespace POS_Sistema.Services
             _fuenteGrande = new Font("Consolas", 12, FontStyle.Bold);
         }
 
-        public void ImprimirTicket(Venta venta, decimal cambio)
+        public void ImprimirTicket(Venta venta, decimal cambio, RegistroFacturacion? registro = null)
         {
             _venta = venta;
             _cambio = cambio;
+            _registroVeriFactu = registro;
             
             var empresaRepo = new EmpresaRepository();
             _empresa = empresaRepo.Obtener();
@@ -77,15 +78,18 @@ namespace POS_Sistema.Services
                     mainForm?.BeginInvoke(new Action(() =>
                         MessageBox.Show($"Error al imprimir: {ex.Message}\n\nVerifique que la impresora esté configurada correctamente.", "Error de impresión", MessageBoxButtons.OK, MessageBoxIcon.Error)));
                 }
+                finally
+                {
+                    printDoc.Dispose();
+                }
             });
         }
 
         public void ImprimirTicketConVeriFactu(Venta venta, decimal cambio, RegistroFacturacion registro)
         {
-            _registroVeriFactu = registro;
-            // The registro must be assigned before ImprimirTicket, because the print handler reads
-            // it on the worker thread.
-            ImprimirTicket(venta, cambio);
+            // The registro goes in with the ticket, because the print handler reads it on the
+            // worker thread.
+            ImprimirTicket(venta, cambio, registro);
         }
 
         private void PrintDocument_PrintPage(object sender, PrintPageEventArgs e)
@@ -214,8 +218,8 @@ namespace POS_Sistema.Services
                     : linea.DescripcionArticulo;
                 
                 g.DrawString(desc, _fuenteNormal, Brushes.Black, x, y);
-                // N0 rounds fractional quantities for display. The A4 invoice shows them with N2.
-                g.DrawString(linea.Cantidad.ToString("N0"), _fuenteNormal, Brushes.Black, x + 160, y);
+                // Whole quantities print without decimals and weighed ones with theirs, such as 2,5.
+                g.DrawString(linea.Cantidad.ToString("#,0.###"), _fuenteNormal, Brushes.Black, x + 160, y);
                 g.DrawString(linea.ImporteTotal.ToString("N2"), _fuenteNormal, Brushes.Black, x + 200, y);
                 y += 15;
             }

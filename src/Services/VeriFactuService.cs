@@ -391,9 +391,9 @@ namespace POS_Sistema.Services
             using var qrCode = new PngByteQRCode(qrCodeData);
             
             var qrBytes = qrCode.GetGraphic(pixelsPerModule: tamano, drawQuietZones: true);
-            using var ms = new MemoryStream(qrBytes);
-            // The Bitmap is built from a stream that is disposed on return; GDI+ expects the
-            // stream behind an image to stay open while the image is used.
+            // GDI+ expects the stream behind an image to stay open while the image is used, so it
+            // is left to the Bitmap rather than disposed on return.
+            var ms = new MemoryStream(qrBytes);
             return new Bitmap(ms);
         }
 
@@ -402,10 +402,11 @@ namespace POS_Sistema.Services
         /// </summary>
         public bool VerificarIntegridadRegistro(RegistroFacturacion registro)
         {
-            // The check always recomputes with the Alta formula, so cancellation records, whose
-            // hash omits the type and amounts, will be reported as mismatched.
+            // A cancellation record's hash omits the type and amounts, so a record matching the
+            // Anulación formula is as sound as one matching the Alta formula.
             var hashCalculado = CalcularHashRegistroAlta(registro);
-            return string.Equals(registro.Huella, hashCalculado, StringComparison.OrdinalIgnoreCase);
+            return string.Equals(registro.Huella, hashCalculado, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(registro.Huella, CalcularHashRegistroAnulacion(registro), StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>

@@ -35,6 +35,32 @@ public class EntradaMercanciaTests : BaseDatosTemporal
     }
 
     [Fact]
+    public void Detalle_CodigoCambiadoAUnoSinArticuloNoSeGuardaConElArticuloAnterior()
+    {
+        CrearProveedor();
+        var articulo = CrearArticulo("A1", 2, 5);
+        using var form = new FormEntradaMercanciaDetalle();
+        form.Show();
+        Todos<ComboBox>(form).Single().SelectedIndex = 0;
+        var grid = Todos<DataGridView>(form).Single();
+        void Escribir(string codigo)
+        {
+            grid.CurrentCell = grid.Rows[0].Cells["Codigo"];
+            grid.BeginEdit(true);
+            grid.EditingControl.Text = codigo;
+            grid.EndEdit();
+        }
+
+        Escribir("A1");
+        Assert.Equal(articulo.Id, grid.Rows[0].Cells["ArticuloId"].Value);
+        Escribir("ZZ9");
+        grid.Rows[0].Cells["Cantidad"].Value = 2;
+
+        Assert.Equal(new[] { "Validación" }, ContestandoMensajes(() => Boton(form, "Guardar").PerformClick(), DialogResult.OK));
+        Assert.Empty(new EntradaMercanciaRepository().ObtenerTodas());
+    }
+
+    [Fact]
     public void Detalle_EditarUnaPendienteLaGuardaSobreSiMismaConLasLineasNuevas()
     {
         var a = CrearArticulo("A1", 2, 5);

@@ -79,6 +79,7 @@ public class FormCobroTests : BaseDatosTemporal
         Assert.Equal(0m, form.Cambio);
         var guardada = new VentaRepository().ObtenerPorNumeroTicket(form.NumeroTicketGenerado)!;
         Assert.True(guardada.EsFactura);
+        Assert.Equal($"{DateTime.Now.Year}-000001", guardada.NumeroFactura);
         Assert.Equal(("Tarjeta", guardada.Total, "12345678Z"), (guardada.FormaPago, guardada.ImporteRecibido, guardada.ClienteNIF));
     }
 }

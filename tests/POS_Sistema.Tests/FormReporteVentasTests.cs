@@ -34,6 +34,17 @@ public class FormReporteVentasTests : BaseDatosTemporal
         Assert.Contains(Todos<Label>(form), l => l.Text == $"Ventas: 1 tickets | {12.10m:N2} €");
         Assert.Contains(Todos<Label>(form), l => l.Text == $"Rectificativos: 1 tickets | {24.20m:N2} €");
 
+        // Mientras se imprime, el botón no lanza otro informe sobre los mismos contadores.
+        var imprimir = Boton(form, "Imprimir");
+        ContestandoMensajes(() =>
+        {
+            imprimir.PerformClick();
+            Assert.False(imprimir.Enabled);
+            for (var limite = DateTime.Now.AddSeconds(30); !imprimir.Enabled && DateTime.Now < limite; Thread.Sleep(50))
+                Application.DoEvents();
+        }, DialogResult.OK);
+        Assert.True(imprimir.Enabled);
+
         // Un período sin ventas no da filas ni totales.
         var fechas = Todos<DateTimePicker>(form).ToList();
         fechas[0].Value = DateTime.Today.AddYears(-1);

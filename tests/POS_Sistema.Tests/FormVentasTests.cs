@@ -1,3 +1,4 @@
+using System.Reflection;
 using POS_Sistema.Data;
 using POS_Sistema.Models;
 
@@ -24,5 +25,25 @@ public class FormVentasTests : BaseDatosTemporal
 
         Assert.Equal(2, grid.Rows.Count);
         Assert.Contains(Todos(form).OfType<Label>(), l => l.Text == $"{2.42m:N2} €");
+    }
+
+    [Fact]
+    public void EditarElPrecio_SuprimirNoQuitaLaLineaYUnPrecioNegativoQuedaEnCero()
+    {
+        int familia = new FamiliaRepository().Insertar(new Familia { Codigo = "BEB", Nombre = "Bebidas" });
+        new ArticuloRepository().Insertar(new Articulo { Codigo = "A1", Descripcion = "A1", FamiliaId = familia, TipoIva = 3, Precio = 1, Existencias = 10 });
+        using var form = new FormVentas();
+        form.Show();
+        Todos(form).OfType<Button>().Single(b => b.Tag is Articulo).PerformClick();
+        var grid = Todos(form).OfType<DataGridView>().Single();
+        grid.CurrentCell = grid.Rows[0].Cells["Precio"];
+        grid.BeginEdit(true);
+
+        typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, new object[] { new KeyEventArgs(Keys.Delete) });
+        Assert.Equal(1, grid.Rows.Count);
+
+        grid.EditingControl.Text = "-5";
+        grid.EndEdit();
+        Assert.Contains(Todos(form).OfType<Label>(), l => l.Text == $"{0m:N2} €");
     }
 }

@@ -62,4 +62,20 @@ public class InventarioTests : BaseDatosTemporal
         var fila = Assert.Single(historial.Rows.Cast<DataGridViewRow>());
         Assert.Equal(((-2.5).ToString("N2"), "Rotura en almacén"), (fila.Cells["Diferencia"].Value, fila.Cells["Motivo"].Value));
     }
+
+    [Fact]
+    public void AjusteManual_ArticuloConStockNegativoEmpiezaElRecuentoEnCero()
+    {
+        CrearArticulo("A1", 2, 10);
+        var negativo = CrearArticulo("B1", 2, -3);
+        using var form = new FormAjusteInventario();
+        form.Show();
+        var articulos = Todos<DataGridView>(form).Single(g => g.Columns.Contains("StockMin"));
+        foreach (var codigo in new[] { "A1", "B1" })
+            articulos.CurrentCell = articulos.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["Codigo"].Value == codigo).Cells["Codigo"];
+
+        Assert.Equal(0m, Todos<NumericUpDown>(form).Single().Value);
+        Assert.Equal(new[] { "Confirmar Ajuste", "Éxito" }, ContestandoMensajes(() => Boton(form, "Guardar Ajuste").PerformClick()));
+        Assert.Equal(0, new ArticuloRepository().ObtenerPorId(negativo.Id)!.Existencias);
+    }
 }

@@ -49,4 +49,28 @@ public class VeriFactuServiceTests : BaseDatosTemporal
         Assert.Equal(alterado.Id, problema.Registro.Id);
         Assert.Equal("Hash incorrecto", problema.Problema);
     }
+
+    [Fact]
+    public void VerificarCadenaCompleta_AceptaUnRegistroDeAnulacion()
+    {
+        var original = RegistrarVenta(CrearArticulo("A1", 10, 5));
+        var servicio = new VeriFactuService();
+        new RegistroFacturacionRepository().Insertar(servicio.GenerarRegistroAnulacion(original));
+
+        Assert.Empty(servicio.VerificarCadenaCompleta());
+    }
+
+    [Fact]
+    public void RegistroRectificativo_GuardaLaReferenciaALaFacturaRectificada()
+    {
+        var original = RegistrarVenta(CrearArticulo("A1", 10, 5));
+        var ventas = new VentaRepository();
+        var rectificativo = ventas.ObtenerPorId(original.VentaId)!.CrearCopiaParaRectificacion();
+        ventas.Guardar(rectificativo, 1);
+        new RegistroFacturacionRepository().Insertar(new VeriFactuService().GenerarRegistroAlta(rectificativo));
+
+        var guardado = new RegistroFacturacionRepository().ObtenerPorVenta(rectificativo.Id)!;
+        Assert.Equal(("I", "B12345674", original.SerieFactura + original.NumeroFactura, (DateTime?)original.FechaExpedicion),
+            (guardado.TipoRectificativa, guardado.NifFacturaRectificada, guardado.NumSerieFacturaRectificada, guardado.FechaFacturaRectificada));
+    }
 }
