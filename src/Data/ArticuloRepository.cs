@@ -273,7 +273,7 @@ namespace POS_Sistema.Data
         /// </summary>
         private Articulo MapearArticulo(SqliteDataReader reader)
         {
-            var a = new Articulo
+            var articulo = new Articulo
             {
                 Id = reader.GetInt32(0),
                 Codigo = reader.IsDBNull(1) ? "" : reader.GetString(1),
@@ -293,16 +293,16 @@ namespace POS_Sistema.Data
             {
                 // Only the queries that join Familias add this column. Without it, FamiliaNombre
                 // keeps the Articulo default.
-                a.FamiliaNombre = reader.GetString(ultima);
+                articulo.FamiliaNombre = reader.GetString(ultima);
             }
             
             // Mapear Existencias y StockMinimo
-            a.Existencias = LeerDoubleSeguro(reader, "Existencias");
+            articulo.Existencias = LeerDoubleSeguro(reader, "Existencias");
             // These two columns are read by name, so their position in the table does not matter.
             // A missing or null column reads as 0.
-            a.StockMinimo = LeerDoubleSeguro(reader, "StockMinimo");
+            articulo.StockMinimo = LeerDoubleSeguro(reader, "StockMinimo");
             
-            return a;
+            return articulo;
         }
 
         /// <summary>

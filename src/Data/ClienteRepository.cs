@@ -102,7 +102,6 @@ namespace POS_Sistema.Data
 
         /// <summary>
         /// Null optional fields are stored as "", so reading them back gives "" rather than null.
-        /// Any Activo value other than false is stored as 1.
         /// </summary>
         public int Insertar(Cliente cliente)
         {
@@ -122,7 +121,7 @@ namespace POS_Sistema.Data
             cmd.Parameters.AddWithValue("@Telefono", cliente.Telefono ?? "");
             cmd.Parameters.AddWithValue("@Email", cliente.Email ?? "");
             cmd.Parameters.AddWithValue("@Observaciones", cliente.Observaciones ?? "");
-            cmd.Parameters.AddWithValue("@Activo", cliente.Activo != false ? 1 : 0);
+            cmd.Parameters.AddWithValue("@Activo", cliente.Activo ? 1 : 0);
             return Convert.ToInt32(cmd.ExecuteScalar());
         }
 
@@ -160,7 +159,7 @@ namespace POS_Sistema.Data
             cmd.Parameters.AddWithValue("@Telefono", cliente.Telefono ?? "");
             cmd.Parameters.AddWithValue("@Email", cliente.Email ?? "");
             cmd.Parameters.AddWithValue("@Observaciones", cliente.Observaciones ?? "");
-            cmd.Parameters.AddWithValue("@Activo", cliente.Activo != false ? 1 : 0);
+            cmd.Parameters.AddWithValue("@Activo", cliente.Activo ? 1 : 0);
             cmd.ExecuteNonQuery();
         }
 

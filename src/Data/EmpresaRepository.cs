@@ -171,8 +171,7 @@ namespace POS_Sistema.Data
         /// </summary>
         public int ObtenerNumeroTerminal()
         {
-            var empresa = Obtener();
-            return empresa?.NumeroTerminal ?? 1;
+            return Obtener()?.NumeroTerminal ?? 1;
         }
 
         /// <summary>

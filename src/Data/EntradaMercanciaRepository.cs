@@ -151,9 +151,9 @@ namespace POS_Sistema.Data
                 // the second part and the counter in the third. For EM-20240105-0007 the third
                 // part parses to 7 and the next number is 0008.
                 var partes = ultimoNumero.Split('-');
-                if (partes.Length >= 3 && int.TryParse(partes[2], out int num))
+                if (partes.Length >= 3 && int.TryParse(partes[2], out int contador))
                 {
-                    siguiente = num + 1;
+                    siguiente = contador + 1;
                 }
             }
 

@@ -150,7 +150,7 @@ namespace POS_Sistema.Data
             connection.Open();
 
             using var command = new SqliteCommand(
-                $"SELECT COUNT(*) FROM Articulos WHERE FamiliaId = @FamiliaId", connection);
+                "SELECT COUNT(*) FROM Articulos WHERE FamiliaId = @FamiliaId", connection);
             command.Parameters.AddWithValue("@FamiliaId", familiaId);
 
             return Convert.ToInt32(command.ExecuteScalar()) > 0;

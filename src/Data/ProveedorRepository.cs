@@ -147,8 +147,7 @@ namespace POS_Sistema.Data
             command.Parameters.AddWithValue("@FechaCreacion", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
             command.Parameters.AddWithValue("@FechaModificacion", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
 
-            var result = command.ExecuteScalar();
-            proveedor.Id = Convert.ToInt32(result);
+            proveedor.Id = Convert.ToInt32(command.ExecuteScalar());
             return proveedor.Id;
         }
 

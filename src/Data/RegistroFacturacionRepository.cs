@@ -96,12 +96,11 @@ namespace POS_Sistema.Data
             command.Parameters.AddWithValue("@FechaCreacion", registro.FechaCreacion.ToString("yyyy-MM-dd HH:mm:ss"));
             command.Parameters.AddWithValue("@DesgloseIvaJson", registro.DesgloseIvaJson ?? (object)DBNull.Value);
 
-            var resultado = command.ExecuteScalar();
             // last_insert_rowid() runs on the same connection as the INSERT, so it returns this
             // row's Id. SQLite returns it as a 64-bit integer, which Convert.ToInt32 narrows. The
             // Id is also written back into the passed object, so the caller's instance matches the
             // stored row.
-            registro.Id = Convert.ToInt32(resultado);
+            registro.Id = Convert.ToInt32(command.ExecuteScalar());
             return registro.Id;
         }
 
@@ -503,22 +502,22 @@ namespace POS_Sistema.Data
             // Null and empty strings both become NULL, so the column never holds an empty path.
             command.Parameters.AddWithValue("@RutaCertificado", 
                 !string.IsNullOrEmpty(config.RutaCertificado) 
-                    ? (object)config.RutaCertificado 
-                    : (object)DBNull.Value);
+                    ? config.RutaCertificado 
+                    : DBNull.Value);
             // Null and empty strings both become NULL, so the column never holds an empty
             // password.
             command.Parameters.AddWithValue("@PasswordCertificado", 
                 !string.IsNullOrEmpty(config.PasswordCertificado) 
-                    ? (object)config.PasswordCertificado 
-                    : (object)DBNull.Value);
+                    ? config.PasswordCertificado 
+                    : DBNull.Value);
             // Only null becomes NULL here. An empty thumbprint is stored as an empty string and
             // read back as one.
             command.Parameters.AddWithValue("@HuellaCertificado", config.HuellaCertificado ?? (object)DBNull.Value);
             // Stored as text with time, and read back with DateTime.Parse.
             command.Parameters.AddWithValue("@FechaActivacion",
                 config.FechaActivacion.HasValue 
-                    ? (object)config.FechaActivacion.Value.ToString("yyyy-MM-dd HH:mm:ss")
-                    : (object)DBNull.Value);
+                    ? config.FechaActivacion.Value.ToString("yyyy-MM-dd HH:mm:ss")
+                    : DBNull.Value);
 
             command.ExecuteNonQuery();
         }
@@ -530,7 +529,7 @@ namespace POS_Sistema.Data
         {
             // Required columns are read with GetString/GetInt32 directly. A NULL in any of them
             // throws instead of mapping to a default.
-            var registro = new RegistroFacturacion
+            return new RegistroFacturacion
             {
                 Id = reader.GetInt32(reader.GetOrdinal("Id")),
                 VentaId = reader.GetInt32(reader.GetOrdinal("VentaId")),
@@ -592,8 +591,6 @@ namespace POS_Sistema.Data
                     ? null : reader.GetString(reader.GetOrdinal("ImagenQRBase64")),
                 FechaCreacion = DateTime.Parse(reader.GetString(reader.GetOrdinal("FechaCreacion")))
             };
-
-            return registro;
         }
 
         /// <summary>
