@@ -170,8 +170,8 @@ namespace POS_Sistema.Services
             g.DrawString(direccion, _fuenteNormal, Brushes.Black, x, y);
             y += 18;
 
-            string locParte = $"{_empresa.CodigoPostal} {_empresa.Localidad} ({_empresa.Provincia})";
-            g.DrawString(locParte, _fuenteNormal, Brushes.Black, x, y);
+            string lineaLocalidad = $"{_empresa.CodigoPostal} {_empresa.Localidad} ({_empresa.Provincia})";
+            g.DrawString(lineaLocalidad, _fuenteNormal, Brushes.Black, x, y);
             y += 18;
 
             if (!string.IsNullOrEmpty(_empresa.Telefono))
@@ -322,7 +322,7 @@ namespace POS_Sistema.Services
             // TotalIva, so the two can differ if they do not match.
             var desglose = _venta.Lineas
                 .GroupBy(l => l.PorcentajeIva)
-                .Select(s => new { Porcentaje = s.Key, Base = s.Sum(l => l.ImporteBase), Cuota = s.Sum(l => l.ImporteIva) })
+                .Select(grupo => new { Porcentaje = grupo.Key, Base = grupo.Sum(l => l.ImporteBase), Cuota = grupo.Sum(l => l.ImporteIva) })
                 .OrderBy(d => d.Porcentaje)
                 .ToList();
 

@@ -119,11 +119,11 @@ namespace POS_Sistema.Services
                     y += sizeDir.Height;
                 }
 
-                string locparte = $"{_empresa.CodigoPostal} {_empresa.Localidad}".Trim();
-                if (!string.IsNullOrEmpty(locparte))
+                string lineaLocalidad = $"{_empresa.CodigoPostal} {_empresa.Localidad}".Trim();
+                if (!string.IsNullOrEmpty(lineaLocalidad))
                 {
-                    SizeF sizeLoc = g.MeasureString(locparte, _fuentePequena);
-                    g.DrawString(locparte, _fuentePequena, Brushes.Black, (anchoTicket - sizeLoc.Width) / 2, y);
+                    SizeF sizeLoc = g.MeasureString(lineaLocalidad, _fuentePequena);
+                    g.DrawString(lineaLocalidad, _fuentePequena, Brushes.Black, (anchoTicket - sizeLoc.Width) / 2, y);
                     y += sizeLoc.Height;
                 }
 

@@ -146,8 +146,8 @@ namespace POS_Sistema.Services
                     {
                         // Fallback: usar el del ticket original
                         var serieOriginal = ExtraerSerie(venta.NumeroTicketOriginal);
-                        var numerOriginal = ExtraerNumero(venta.NumeroTicketOriginal);
-                        registro.NumSerieFacturaRectificada = $"{serieOriginal}{numerOriginal}";
+                        var numeroOriginal = ExtraerNumero(venta.NumeroTicketOriginal);
+                        registro.NumSerieFacturaRectificada = $"{serieOriginal}{numeroOriginal}";
                         // When the original record is not found, the date is the rectifying sale's
                         // own date, not the original invoice's.
                         registro.FechaFacturaRectificada = venta.Fecha.Date; // Aproximación
@@ -157,8 +157,8 @@ namespace POS_Sistema.Services
                 {
                     // Fallback: usar el del ticket original sin ID
                     var serieOriginal = ExtraerSerie(venta.NumeroTicketOriginal);
-                    var numerOriginal = ExtraerNumero(venta.NumeroTicketOriginal);
-                    registro.NumSerieFacturaRectificada = $"{serieOriginal}{numerOriginal}";
+                    var numeroOriginal = ExtraerNumero(venta.NumeroTicketOriginal);
+                    registro.NumSerieFacturaRectificada = $"{serieOriginal}{numeroOriginal}";
                     registro.FechaFacturaRectificada = venta.Fecha.Date; // Aproximación
                 }
             }
@@ -404,8 +404,7 @@ namespace POS_Sistema.Services
         {
             // A cancellation record's hash omits the type and amounts, so a record matching the
             // Anulación formula is as sound as one matching the Alta formula.
-            var hashCalculado = CalcularHashRegistroAlta(registro);
-            return string.Equals(registro.Huella, hashCalculado, StringComparison.OrdinalIgnoreCase)
+            return string.Equals(registro.Huella, CalcularHashRegistroAlta(registro), StringComparison.OrdinalIgnoreCase)
                 || string.Equals(registro.Huella, CalcularHashRegistroAnulacion(registro), StringComparison.OrdinalIgnoreCase);
         }
 
