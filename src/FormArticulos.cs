@@ -36,7 +36,7 @@ namespace POS_Sistema
             this.BackColor = Color.FromArgb(240, 240, 245);
             this.Font = new Font("Segoe UI", 10);
 
-            // Panel superior con título y búsqueda (SIN título visual)
+            // Panel superior con la búsqueda
             Panel panelTop = new Panel
             {
                 Dock = DockStyle.Top,
@@ -46,13 +46,13 @@ namespace POS_Sistema
             };
             Controls.Add(panelTop);
 
-            Label lblTitle = new Label
+            Label lblBuscar = new Label
             {
                 Text = "Buscar:",
                 Location = new Point(15, 18),
                 AutoSize = true
             };
-            panelTop.Controls.Add(lblTitle);
+            panelTop.Controls.Add(lblBuscar);
 
             txtBuscar = new TextBox
             {

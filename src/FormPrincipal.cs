@@ -276,7 +276,7 @@ namespace POS_Sistema
                 {
                     // The result is discarded so that a backup never shows a dialog while a sale
                     // is in progress.
-                    var (exito, mensaje) = await backupService.RealizarBackupAsync();
+                    await backupService.RealizarBackupAsync();
                     // Nota: El backup se realiza en segundo plano, no mostramos mensaje aquí
                 }
             }
@@ -357,7 +357,7 @@ namespace POS_Sistema
                 Cursor = Cursors.Hand
             };
 
-            Label lblTituloT = new Label
+            Label lblTituloTarjeta = new Label
             {
                 Text = titulo,
                 Font = new Font("Segoe UI", 14, FontStyle.Bold),
@@ -389,7 +389,7 @@ namespace POS_Sistema
             // description, then the title, then the colour strip puts the strip on top, the title
             // under it and the description last.
             panel.Controls.Add(lblDesc);
-            panel.Controls.Add(lblTituloT);
+            panel.Controls.Add(lblTituloTarjeta);
             panel.Controls.Add(panelColor);
 
             // Asegurar que todos los eventos estén conectados

@@ -203,8 +203,7 @@ namespace POS_Sistema
             
             // The net figure shown is the sales total alone; corrective totals only appear on
             // their own label.
-            decimal totalNeto = resumen.TotalVentas;
-            lblTotalNeto.Text = $"TOTAL VENTAS VÁLIDAS: {totalNeto:N2} €";
+            lblTotalNeto.Text = $"TOTAL VENTAS VÁLIDAS: {resumen.TotalVentas:N2} €";
             
             lblResumen.Text = $"Período: {desde:dd/MM/yyyy} al {hasta:dd/MM/yyyy} | " +
                              $"Total registros: {_resultados.Count}";

@@ -114,24 +114,24 @@ public class FormVentas : Form
         contenedor.BackColor = Color.White;
         contenedor.Padding = new Padding(5);
 
-        var panelSuperior = new Panel
+        var panelTotales = new Panel
         {
             Dock = DockStyle.Bottom,
             Height = 100,
             BackColor = Color.FromArgb(45, 52, 70),
             Padding = new Padding(5)
         };
-        contenedor.Controls.Add(panelSuperior);
+        contenedor.Controls.Add(panelTotales);
 
         // Label de total - arriba, ocupando casi todo el ancho
-        var lblTotalContenedor = new Panel
+        var panelTotalContenedor = new Panel
         {
             Location = new Point(3, 5),
-            Size = new Size(panelSuperior.Width - 6, 40),
+            Size = new Size(panelTotales.Width - 6, 40),
             Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right,
             BackColor = Color.FromArgb(46, 204, 113)
         };
-        panelSuperior.Controls.Add(lblTotalContenedor);
+        panelTotales.Controls.Add(panelTotalContenedor);
 
         lblTotal = new Label
         {
@@ -141,7 +141,7 @@ public class FormVentas : Form
             ForeColor = Color.White,
             TextAlign = ContentAlignment.MiddleCenter
         };
-        lblTotalContenedor.Controls.Add(lblTotal);
+        panelTotalContenedor.Controls.Add(lblTotal);
 
         // Label de artículos - debajo, izquierda
         lblNumArticulos = new Label
@@ -152,7 +152,7 @@ public class FormVentas : Form
             Font = new Font("Segoe UI", 8F),
             ForeColor = Color.LightGray
         };
-        panelSuperior.Controls.Add(lblNumArticulos);
+        panelTotales.Controls.Add(lblNumArticulos);
 
         // Label base - debajo, izquierda
         lblTotalBase = new Label
@@ -163,7 +163,7 @@ public class FormVentas : Form
             Font = new Font("Segoe UI", 8F),
             ForeColor = Color.LightGray
         };
-        panelSuperior.Controls.Add(lblTotalBase);
+        panelTotales.Controls.Add(lblTotalBase);
 
         // Label IVA - debajo, centro-derecha
         lblTotalIva = new Label
@@ -175,7 +175,7 @@ public class FormVentas : Form
             ForeColor = Color.LightGray,
             Anchor = AnchorStyles.Top | AnchorStyles.Right
         };
-        panelSuperior.Controls.Add(lblTotalIva);
+        panelTotales.Controls.Add(lblTotalIva);
 
         // Panel de botones - COBRAR, CANCELAR, BORRAR
         var panelBotonesTicket = new Panel
@@ -843,10 +843,10 @@ public class FormVentas : Form
         {
             if (ctl is Button b)
             {
-                var btnFamilia = b.Tag as Familia;
+                var familiaBoton = b.Tag as Familia;
                 // Only the selected family gets a white 3 px border; all the others are reset.
                 // Exactly one family appears highlighted.
-                if (btnFamilia?.Id == familia.Id)
+                if (familiaBoton?.Id == familia.Id)
                 {
                     b.FlatAppearance.BorderSize = 3;
                     b.FlatAppearance.BorderColor = Color.White;
@@ -905,8 +905,7 @@ public class FormVentas : Form
             {
                 try
                 {
-                    Color colorFamilia = ColorTranslator.FromHtml(familia.ColorHex);
-                    borderColor = colorFamilia;
+                    borderColor = ColorTranslator.FromHtml(familia.ColorHex);
                 }
                 catch { }
             }
@@ -1165,7 +1164,7 @@ public class FormVentas : Form
                                     // still leaves it stored for a later resend. The notices go to
                                     // the window that opened the till, which stays open if the
                                     // till is closed before the answer arrives.
-                                    _ = Task.Run(async () => await EnviarRegistroAEATAsync(registroVeriFactu, Owner ?? this));
+                                    _ = Task.Run(() => EnviarRegistroAEATAsync(registroVeriFactu, Owner ?? this));
                                 }
                             }
                             catch (Exception exVerifactu)

@@ -17,7 +17,7 @@ public class FormAjusteInventario : Form
     private ComboBox cboTipoAjuste;
     private TextBox txtMotivo;
     private Button btnGuardar;
-    private Button btnCancelar;
+    private Button btnLimpiar;
     private DataGridView dgvHistorial;
     private TabControl tabControl;
 
@@ -179,9 +179,9 @@ public class FormAjusteInventario : Form
         btnGuardar.Click += BtnGuardar_Click;
         panelArticulo.Controls.Add(btnGuardar);
 
-        btnCancelar = new Button { Text = "❌ Limpiar", Location = new Point(170, y), Size = new Size(100, 35), BackColor = Color.FromArgb(149, 165, 166), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = labelFont };
-        btnCancelar.Click += (s, e) => LimpiarSeleccion();
-        panelArticulo.Controls.Add(btnCancelar);
+        btnLimpiar = new Button { Text = "❌ Limpiar", Location = new Point(170, y), Size = new Size(100, 35), BackColor = Color.FromArgb(149, 165, 166), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = labelFont };
+        btnLimpiar.Click += (s, e) => LimpiarSeleccion();
+        panelArticulo.Controls.Add(btnLimpiar);
     }
 
     private void CrearPanelHistorial(TabPage tab)

@@ -372,8 +372,8 @@ namespace POS_Sistema.Forms
                     
                     // Si no hay cantidad, poner 1 por defecto
                     if (row.Cells["Cantidad"].Value == null || 
-                        !decimal.TryParse(row.Cells["Cantidad"].Value.ToString(), out decimal cant) || 
-                        cant == 0)
+                        !decimal.TryParse(row.Cells["Cantidad"].Value.ToString(), out decimal cantidad) || 
+                        cantidad == 0)
                     {
                         row.Cells["Cantidad"].Value = 1;
                     }
@@ -504,10 +504,10 @@ namespace POS_Sistema.Forms
 
                     double baseSinDto = cantidad * precio;
                     double importeDto = baseSinDto * (descuento / 100);
-                    double base_ = baseSinDto - importeDto;
-                    double iva = base_ * (porcentajeIva / 100);
+                    double baseLinea = baseSinDto - importeDto;
+                    double iva = baseLinea * (porcentajeIva / 100);
 
-                    baseImponible += base_;
+                    baseImponible += baseLinea;
                     totalIva += iva;
                 }
             }
@@ -558,8 +558,8 @@ namespace POS_Sistema.Forms
                     CodigoArticulo = row.Cells["Codigo"].Value?.ToString() ?? "",
                     Descripcion = row.Cells["Descripcion"].Value?.ToString() ?? "",
                     Cantidad = cantidad,
-                    PrecioUnitario = decimal.TryParse(row.Cells["PrecioUnitario"].Value?.ToString(), out decimal pu) ? pu : 0,
-                    PorcentajeDescuento = decimal.TryParse(row.Cells["Descuento"].Value?.ToString(), out decimal desc) ? desc : 0,
+                    PrecioUnitario = decimal.TryParse(row.Cells["PrecioUnitario"].Value?.ToString(), out decimal precioUnitario) ? precioUnitario : 0,
+                    PorcentajeDescuento = decimal.TryParse(row.Cells["Descuento"].Value?.ToString(), out decimal descuento) ? descuento : 0,
                     TipoIva = ObtenerCodigoIva(row.Cells["TipoIva"].Value?.ToString())
                 });
             }
