@@ -42,7 +42,7 @@ public class FormRectificarTicket : Form
         BackColor = Color.White;
         Font = new Font("Segoe UI", 10);
 
-        var panelSuperior = new Panel { Dock = DockStyle.Top, Height = 70, BackColor = Color.FromArgb(240, 240, 245), Padding = new Padding(15) };
+        var panelSuperior = new Panel { Dock = DockStyle.Top, Height = 70, BackColor = EstiloHelper.Fondo, Padding = new Padding(15) };
         panelSuperior.Controls.Add(new Label { Text = "↩️ Rectificar Ticket", Font = new Font("Segoe UI", 16, FontStyle.Bold), AutoSize = true, Location = new Point(15, 15), ForeColor = Color.FromArgb(45, 52, 70) });
         panelSuperior.Controls.Add(new Label { Text = "Nº de ticket:", Location = new Point(290, 25), AutoSize = true });
         txtNumero = new TextBox { Location = new Point(385, 21), Size = new Size(200, 30), Font = new Font("Segoe UI", 11) };
@@ -82,7 +82,7 @@ public class FormRectificarTicket : Form
         dgvLineas.Columns.Add(new DataGridViewTextBoxColumn { Name = "Precio", HeaderText = "PVP", DataPropertyName = "PrecioConIva", Width = 90, ReadOnly = true, DefaultCellStyle = { Format = "N2", Alignment = DataGridViewContentAlignment.MiddleRight } });
         dgvLineas.Columns.Add(new DataGridViewTextBoxColumn { Name = "Importe", HeaderText = "Importe", DataPropertyName = "ImporteTotal", Width = 100, ReadOnly = true, DefaultCellStyle = { Format = "N2", Alignment = DataGridViewContentAlignment.MiddleRight } });
 
-        var panelBotones = new Panel { Dock = DockStyle.Bottom, Height = 60, BackColor = Color.FromArgb(240, 240, 245), Padding = new Padding(15) };
+        var panelBotones = new Panel { Dock = DockStyle.Bottom, Height = 60, BackColor = EstiloHelper.Fondo, Padding = new Padding(15) };
         lblTotal = new Label { Text = "Total a devolver: 0,00 €", Location = new Point(15, 18), AutoSize = true, Font = new Font("Segoe UI", 12, FontStyle.Bold), ForeColor = Color.FromArgb(45, 52, 70) };
         panelBotones.Controls.Add(lblTotal);
         btnConfirmar = EstiloHelper.Boton("✅ Confirmar rectificación", EstiloHelper.Verde, 560, 12, 230);
@@ -208,7 +208,7 @@ public class FormRectificarTicket : Form
                 if (configuracion.ModoVeriFactu)
                 {
                     var avisos = Owner;
-                    _ = Task.Run(async () => await FormVentas.EnviarRegistroAEATAsync(registro, avisos));
+                    _ = Task.Run(() => FormVentas.EnviarRegistroAEATAsync(registro, avisos));
                 }
             }
             catch (Exception ex)

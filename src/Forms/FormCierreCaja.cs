@@ -35,7 +35,7 @@ public class FormCierreCaja : Form
         BackColor = Color.White;
         Font = new Font("Segoe UI", 10);
 
-        var panelSuperior = new Panel { Dock = DockStyle.Top, Height = 70, BackColor = Color.FromArgb(240, 240, 245), Padding = new Padding(15) };
+        var panelSuperior = new Panel { Dock = DockStyle.Top, Height = 70, BackColor = EstiloHelper.Fondo, Padding = new Padding(15) };
         panelSuperior.Controls.Add(new Label { Text = "💰 Cierre de Caja", Font = new Font("Segoe UI", 16, FontStyle.Bold), AutoSize = true, Location = new Point(15, 15), ForeColor = Color.FromArgb(45, 52, 70) });
         panelSuperior.Controls.Add(new Label { Text = "Fecha:", Location = new Point(290, 25), AutoSize = true });
         dtpFecha = new DateTimePicker { Location = new Point(350, 21), Size = new Size(150, 30), Format = DateTimePickerFormat.Short, Value = DateTime.Today };
@@ -60,7 +60,7 @@ public class FormCierreCaja : Form
         dgvFormasPago.Columns.Add(new DataGridViewTextBoxColumn { Name = "Rectificativos", HeaderText = "Rectificativos", Width = 130, DefaultCellStyle = { Alignment = DataGridViewContentAlignment.MiddleRight } });
         dgvFormasPago.Columns.Add(new DataGridViewTextBoxColumn { Name = "Neto", HeaderText = "Neto", Width = 130, DefaultCellStyle = { Alignment = DataGridViewContentAlignment.MiddleRight, Font = new Font("Segoe UI", 10, FontStyle.Bold) } });
 
-        var panelCuadre = new Panel { Dock = DockStyle.Bottom, Height = 60, BackColor = Color.FromArgb(240, 240, 245), Padding = new Padding(15) };
+        var panelCuadre = new Panel { Dock = DockStyle.Bottom, Height = 60, BackColor = EstiloHelper.Fondo, Padding = new Padding(15) };
         lblEfectivoEsperado = new Label { Text = "Efectivo esperado: 0,00 €", Location = new Point(15, 18), AutoSize = true, Font = new Font("Segoe UI", 11, FontStyle.Bold), ForeColor = Color.FromArgb(45, 52, 70) };
         panelCuadre.Controls.Add(lblEfectivoEsperado);
         panelCuadre.Controls.Add(new Label { Text = "Efectivo contado:", Location = new Point(300, 19), AutoSize = true, Font = new Font("Segoe UI", 11) });
@@ -69,7 +69,7 @@ public class FormCierreCaja : Form
         panelCuadre.Controls.Add(txtEfectivoContado);
         lblDiferencia = new Label { Text = "", Location = new Point(580, 18), AutoSize = true, Font = new Font("Segoe UI", 11, FontStyle.Bold) };
         panelCuadre.Controls.Add(lblDiferencia);
-        btnCerrar = new Button { Text = "Cerrar", Location = new Point(810, 12), Size = new Size(100, 36), BackColor = Color.FromArgb(149, 165, 166), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 10), Cursor = Cursors.Hand };
+        btnCerrar = new Button { Text = "Cerrar", Location = new Point(810, 12), Size = new Size(100, 36), BackColor = EstiloHelper.Gris, ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 10), Cursor = Cursors.Hand };
         btnCerrar.FlatAppearance.BorderSize = 0;
         btnCerrar.Click += (s, e) => Close();
         panelCuadre.Controls.Add(btnCerrar);
@@ -135,6 +135,6 @@ public class FormCierreCaja : Form
         lblDiferencia.Text = diferencia == 0 ? "Caja cuadrada"
             : diferencia > 0 ? $"Sobran {diferencia:N2} €" : $"Faltan {-diferencia:N2} €";
         lblDiferencia.ForeColor = diferencia == 0 ? Color.FromArgb(39, 174, 96)
-            : diferencia > 0 ? Color.FromArgb(52, 152, 219) : Color.FromArgb(231, 76, 60);
+            : diferencia > 0 ? EstiloHelper.Azul : EstiloHelper.Rojo;
     }
 }

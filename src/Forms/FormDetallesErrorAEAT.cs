@@ -214,15 +214,15 @@ namespace POS_Sistema.Forms
                     return xml;
                 }
 
-                var doc = new System.Xml.XmlDocument();
+                var doc = new XmlDocument();
                 doc.LoadXml(xml);
 
                 // Re-serialises the parsed document with two-space indentation; any parse failure
                 // falls through to the catch and shows the raw text.
-                using (var stringWriter = new System.IO.StringWriter())
-                using (var xmlTextWriter = new System.Xml.XmlTextWriter(stringWriter))
+                using (var stringWriter = new StringWriter())
+                using (var xmlTextWriter = new XmlTextWriter(stringWriter))
                 {
-                    xmlTextWriter.Formatting = System.Xml.Formatting.Indented;
+                    xmlTextWriter.Formatting = Formatting.Indented;
                     xmlTextWriter.Indentation = 2;
                     doc.WriteTo(xmlTextWriter);
                     return stringWriter.ToString();

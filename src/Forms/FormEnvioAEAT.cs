@@ -34,13 +34,13 @@ namespace POS_Sistema.Forms
 
         private void InitializeComponent()
         {
-            this.Text = Helpers.TituloHelper.ObtenerTitulo("Envío AEAT - VERI*FACTU");
+            this.Text = TituloHelper.ObtenerTitulo("Envío AEAT - VERI*FACTU");
             this.StartPosition = FormStartPosition.CenterScreen;
             this.Size = new Size(1200, 700);
             this.WindowState = FormWindowState.Maximized;
             this.BackColor = Color.White;
 
-            var pnlFiltros = new Panel { Dock = DockStyle.Top, Height = 100, BackColor = Color.FromArgb(240, 240, 245), Padding = new Padding(15) };
+            var pnlFiltros = new Panel { Dock = DockStyle.Top, Height = 100, BackColor = EstiloHelper.Fondo, Padding = new Padding(15) };
             pnlFiltros.Controls.Add(new Label { Text = "📤 Envío de registros a la AEAT", Font = new Font("Segoe UI", 16, FontStyle.Bold), AutoSize = true, Location = new Point(15, 10), ForeColor = Color.FromArgb(45, 52, 70) });
 
             cboFiltro = new ComboBox { Location = new Point(15, 57), Size = new Size(180, 30), Font = new Font("Segoe UI", 10), DropDownStyle = ComboBoxStyle.DropDownList };
@@ -62,12 +62,12 @@ namespace POS_Sistema.Forms
             lblTotal = new Label { Text = "Registros: 0", Location = new Point(630, 60), AutoSize = true, Font = new Font("Segoe UI", 11, FontStyle.Bold) };
             pnlFiltros.Controls.Add(lblTotal);
 
-            var pnlBotones = new Panel { Dock = DockStyle.Bottom, Height = 60, BackColor = Color.FromArgb(240, 240, 245), Padding = new Padding(15) };
+            var pnlBotones = new Panel { Dock = DockStyle.Bottom, Height = 60, BackColor = EstiloHelper.Fondo, Padding = new Padding(15) };
             btnEnviarPendientes = EstiloHelper.Boton("📤 Enviar pendientes", Color.FromArgb(46, 125, 50), 15, 12, 210, BtnEnviarPendientes_Click);
-            btnReenviar = EstiloHelper.Boton("🔁 Reenviar", Color.FromArgb(52, 152, 219), 235, 12, 130, BtnReenviar_Click);
+            btnReenviar = EstiloHelper.Boton("🔁 Reenviar", EstiloHelper.Azul, 235, 12, 130, BtnReenviar_Click);
             btnVerDetalle = EstiloHelper.Boton("🔍 Ver detalle", Color.FromArgb(155, 89, 182), 375, 12, 150, BtnVerDetalle_Click);
             btnVerificarCadena = EstiloHelper.Boton("🔗 Verificar cadena", Color.FromArgb(230, 126, 34), 535, 12, 190, BtnVerificarCadena_Click);
-            btnCerrar = EstiloHelper.Boton("Cerrar", Color.FromArgb(149, 165, 166), 1050, 12, 100, (s, e) => Close());
+            btnCerrar = EstiloHelper.Boton("Cerrar", EstiloHelper.Gris, 1050, 12, 100, (s, e) => Close());
             btnCerrar.Font = new Font("Segoe UI", 10);
             pnlBotones.Controls.AddRange(new Control[] { btnEnviarPendientes, btnReenviar, btnVerDetalle, btnVerificarCadena, btnCerrar });
 
@@ -92,7 +92,7 @@ namespace POS_Sistema.Forms
                     Font = new Font("Segoe UI", 10, FontStyle.Bold),
                     Alignment = DataGridViewContentAlignment.MiddleLeft
                 },
-                DefaultCellStyle = new DataGridViewCellStyle { Font = new Font("Segoe UI", 10), ForeColor = Color.Black, BackColor = Color.White, SelectionBackColor = Color.FromArgb(52, 152, 219), SelectionForeColor = Color.White },
+                DefaultCellStyle = new DataGridViewCellStyle { Font = new Font("Segoe UI", 10), ForeColor = Color.Black, BackColor = Color.White, SelectionBackColor = EstiloHelper.Azul, SelectionForeColor = Color.White },
                 AlternatingRowsDefaultCellStyle = new DataGridViewCellStyle { BackColor = Color.FromArgb(248, 249, 250) }
             };
             dgvRegistros.Columns.Add("Id", "Id");
