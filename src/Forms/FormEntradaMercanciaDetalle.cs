@@ -345,8 +345,8 @@ namespace POS_Sistema.Forms
             int rowIndex = dgvLineas.Rows.Add();
             // A new row starts at quantity 1, no discount and the 21% rate. It stays out of totals
             // and saving until a code is entered.
-            dgvLineas.Rows[rowIndex].Cells["Cantidad"].Value = 1;
-            dgvLineas.Rows[rowIndex].Cells["Descuento"].Value = 0;
+            dgvLineas.Rows[rowIndex].Cells["Cantidad"].Value = 1m;
+            dgvLineas.Rows[rowIndex].Cells["Descuento"].Value = 0m;
             dgvLineas.Rows[rowIndex].Cells["TipoIva"].Value = "3 - 21%";
         }
 
@@ -375,7 +375,7 @@ namespace POS_Sistema.Forms
                         !decimal.TryParse(row.Cells["Cantidad"].Value.ToString(), out decimal cantidad) || 
                         cantidad == 0)
                     {
-                        row.Cells["Cantidad"].Value = 1;
+                        row.Cells["Cantidad"].Value = 1m;
                     }
                     
                     // The cells set above already raise CellValueChanged. These explicit calls

@@ -35,6 +35,34 @@ public class EntradaMercanciaTests : BaseDatosTemporal
     }
 
     [Fact]
+    public void Detalle_CantidadYDescuentoFraccionariosEscritosEnUnaFilaNuevaSeGuardanYSubenElStock()
+    {
+        CrearProveedor();
+        var articulo = CrearArticulo("A1", 2, 5);
+        using var form = new FormEntradaMercanciaDetalle();
+        form.Show();
+        Todos<ComboBox>(form).Single().SelectedIndex = 0;
+        var grid = Todos<DataGridView>(form).Single();
+        void Escribir(string columna, string texto)
+        {
+            grid.CurrentCell = grid.Rows[0].Cells[columna];
+            grid.BeginEdit(true);
+            grid.EditingControl.Text = texto.Replace(",", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
+            grid.EndEdit();
+        }
+
+        Escribir("Codigo", "A1");
+        Escribir("Cantidad", "2,5");
+        Escribir("Descuento", "2,5");
+
+        Assert.Equal(new[] { "Éxito" }, ContestandoMensajes(() => Boton(form, "Guardar").PerformClick()));
+        var repo = new EntradaMercanciaRepository();
+        var linea = Assert.Single(repo.ObtenerPorId(Assert.Single(repo.ObtenerTodas()).Id).Lineas);
+        Assert.Equal((2.5m, 2.5m), (linea.Cantidad, linea.PorcentajeDescuento));
+        Assert.Equal(7.5, new ArticuloRepository().ObtenerPorId(articulo.Id)!.Existencias);
+    }
+
+    [Fact]
     public void Detalle_CodigoCambiadoAUnoSinArticuloNoSeGuardaConElArticuloAnterior()
     {
         CrearProveedor();
