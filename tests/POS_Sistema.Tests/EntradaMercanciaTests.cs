@@ -10,14 +10,29 @@ public class EntradaMercanciaTests : BaseDatosTemporal
     private static int CrearProveedor() =>
         new ProveedorRepository().Insertar(new Proveedor { CifNif = "B11111111", Nombre = "Distribuciones Norte" });
 
+    private static FormEntradaMercanciaDetalle AbrirNuevaConProveedor()
+    {
+        CrearProveedor();
+        var form = new FormEntradaMercanciaDetalle();
+        form.Show();
+        Todos<ComboBox>(form).Single().SelectedIndex = 0;
+        return form;
+    }
+
+    // Escribe en la primera fila como el usuario: celda actual, edición, texto y fin de edición.
+    private static void Escribir(DataGridView grid, string columna, string texto)
+    {
+        grid.CurrentCell = grid.Rows[0].Cells[columna];
+        grid.BeginEdit(true);
+        grid.EditingControl.Text = texto.Replace(",", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
+        grid.EndEdit();
+    }
+
     [Fact]
     public void Detalle_GuardarConfirmandoSubeElStockYGuardaElProveedor()
     {
-        CrearProveedor();
         var articulo = CrearArticulo("A1", 2, 5);
-        using var form = new FormEntradaMercanciaDetalle();
-        form.Show();
-        Todos<ComboBox>(form).Single().SelectedIndex = 0;
+        using var form = AbrirNuevaConProveedor();
         // La fila queda como la deja FormBuscarArticulo al elegir el artículo.
         var fila = Todos<DataGridView>(form).Single().Rows[0];
         fila.Cells["ArticuloId"].Value = articulo.Id;
@@ -37,23 +52,13 @@ public class EntradaMercanciaTests : BaseDatosTemporal
     [Fact]
     public void Detalle_CantidadYDescuentoFraccionariosEscritosEnUnaFilaNuevaSeGuardanYSubenElStock()
     {
-        CrearProveedor();
         var articulo = CrearArticulo("A1", 2, 5);
-        using var form = new FormEntradaMercanciaDetalle();
-        form.Show();
-        Todos<ComboBox>(form).Single().SelectedIndex = 0;
+        using var form = AbrirNuevaConProveedor();
         var grid = Todos<DataGridView>(form).Single();
-        void Escribir(string columna, string texto)
-        {
-            grid.CurrentCell = grid.Rows[0].Cells[columna];
-            grid.BeginEdit(true);
-            grid.EditingControl.Text = texto.Replace(",", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
-            grid.EndEdit();
-        }
 
-        Escribir("Codigo", "A1");
-        Escribir("Cantidad", "2,5");
-        Escribir("Descuento", "2,5");
+        Escribir(grid, "Codigo", "A1");
+        Escribir(grid, "Cantidad", "2,5");
+        Escribir(grid, "Descuento", "2,5");
 
         Assert.Equal(new[] { "Éxito" }, ContestandoMensajes(() => Boton(form, "Guardar").PerformClick()));
         var repo = new EntradaMercanciaRepository();
@@ -65,23 +70,13 @@ public class EntradaMercanciaTests : BaseDatosTemporal
     [Fact]
     public void Detalle_CodigoCambiadoAUnoSinArticuloNoSeGuardaConElArticuloAnterior()
     {
-        CrearProveedor();
         var articulo = CrearArticulo("A1", 2, 5);
-        using var form = new FormEntradaMercanciaDetalle();
-        form.Show();
-        Todos<ComboBox>(form).Single().SelectedIndex = 0;
+        using var form = AbrirNuevaConProveedor();
         var grid = Todos<DataGridView>(form).Single();
-        void Escribir(string codigo)
-        {
-            grid.CurrentCell = grid.Rows[0].Cells["Codigo"];
-            grid.BeginEdit(true);
-            grid.EditingControl.Text = codigo;
-            grid.EndEdit();
-        }
 
-        Escribir("A1");
+        Escribir(grid, "Codigo", "A1");
         Assert.Equal(articulo.Id, grid.Rows[0].Cells["ArticuloId"].Value);
-        Escribir("ZZ9");
+        Escribir(grid, "Codigo", "ZZ9");
         grid.Rows[0].Cells["Cantidad"].Value = 2;
 
         Assert.Equal(new[] { "Validación" }, ContestandoMensajes(() => Boton(form, "Guardar").PerformClick(), DialogResult.OK));
